@@ -34,6 +34,11 @@ public sealed class AppSettings
     /// chosen by StatisticalValueMethod.
     /// </summary>
     public decimal StatisticalValueUpliftPercent { get; set; }
+    /// <summary>
+    /// How far the whole-number sum of statistical values may exceed the rounded-up invoice value
+    /// plus freight.
+    /// </summary>
+    public decimal MaxStatisticalRoundingDifference { get; set; } = 1;
 }
 
 /// <summary>
