@@ -26,7 +26,7 @@ public sealed class NsoExcelExportService
         // Validation runs before any rows are built or any file is written, so a failed check
         // leaves no partial workbook behind. Every error message is joined into a single
         // exception, one per line.
-        var errors = _xml.GetValidationErrors(session, settings, allowReview: false);
+        var errors = _xml.GetValidationErrors(session, settings, requireWholeInvoice: false);
         if (errors.Count > 0)
             throw new InvalidOperationException(string.Join(Environment.NewLine, errors));
 
