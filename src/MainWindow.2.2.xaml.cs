@@ -112,7 +112,6 @@ public partial class MainWindow : Window
         _session.CurrentCandidateIndex = next >= 0 ? next : _session.Candidates.Count;
     }
 
-
     /// <summary>
     /// Records every eligible candidate whose description has a stored 8-digit approved code, and
     /// returns how many were added; a non-empty exactDescription limits this to matching
@@ -286,7 +285,7 @@ public partial class MainWindow : Window
         // may change values and supplier keys.
         _reviewPrepared = false;
         SyncHeaderBridgeControls();
-        RecalculateRecordedValues(showStatusText: true);
+        RecalculateRecordedValues(rebind: true);
         UpdateWorkflowState();
 
         // Setup is one continuous workflow: after invoice details are confirmed,
@@ -332,14 +331,6 @@ public partial class MainWindow : Window
         {
             target.FreightMode = source.FreightMode;
             target.FreightOrInsurance = source.FreightOrInsurance;
-        }
-    }
-
-    private void ReaderSetup_Click(object sender, RoutedEventArgs e)
-    {
-        if (EnsureRequiredSetup())
-        {
-            OpenReaderSetup();
         }
     }
 
@@ -471,7 +462,6 @@ public partial class MainWindow : Window
         UpdateFreightModeState();
     }
 
-
     private void IgnoreRules_Click(object sender, RoutedEventArgs e)
     {
         try
@@ -585,7 +575,6 @@ public partial class MainWindow : Window
             : "No saved mapping existed for this item.";
     }
 
-
     private void CalibrationRole_Click(object sender, RoutedEventArgs e)
     {
         if (_session is null)
@@ -603,110 +592,6 @@ public partial class MainWindow : Window
         UpdatePreviewCursor();
         CalibrationStatusText.Text = $"Click the {_calibrationRole.ToLowerInvariant()} cell in the FIRST real invoice item row.";
         StatusText.Text = CalibrationStatusText.Text;
-    }
-
-    private void PreviewSurface_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-    {
-        if (_session is null || PreviewSurface.ActualWidth <= 0 || PreviewSurface.ActualHeight <= 0)
-        {
-            return;
-        }
-
-
-        if (_markerFixMode)
-        {
-            _markerSelectionDragging = true;
-            _markerSelectionStart = e.GetPosition(PreviewSurface);
-            // The drag is tied to the page under the starting point, even if the drag later
-            // crosses a page boundary.
-            _currentPdfPage = GetPageAtSurfaceY(_markerSelectionStart.Y).PageIndex;
-            _pendingMarkerSelection = null;
-            _pendingMarkerSelectionText = "";
-            SelectionConfirmPanel.Visibility = Visibility.Collapsed;
-            SelectionBorder.Visibility = Visibility.Visible;
-            Canvas.SetLeft(SelectionBorder, _markerSelectionStart.X);
-            Canvas.SetTop(SelectionBorder, _markerSelectionStart.Y);
-            SelectionBorder.Width = 1;
-            SelectionBorder.Height = 1;
-            PreviewSurface.CaptureMouse();
-            e.Handled = true;
-            return;
-        }
-
-        // With no role armed, a click only starts panning, and only when the preview is zoomed in
-        // beyond 100%.
-        if (string.IsNullOrWhiteSpace(_calibrationRole) || _calibrationRole == "")
-        {
-            if (_previewZoom > 1.001)
-            {
-                _previewPanning = true;
-                _previewPanPointerStart = e.GetPosition(PreviewHost);
-                _previewPanStartHorizontalOffset = PreviewScrollViewer.HorizontalOffset;
-                _previewPanStartVerticalOffset = PreviewScrollViewer.VerticalOffset;
-                PreviewSurface.Cursor = Cursors.Arrow;
-                PreviewSurface.CaptureMouse();
-                e.Handled = true;
-            }
-            return;
-        }
-
-        var point = e.GetPosition(PreviewSurface);
-        var page = GetPageAtSurfaceY(point.Y);
-        _currentPdfPage = page.PageIndex;
-        // The stored position is a fraction of the page, from 0 to 1, so it does not depend on
-        // zoom. For example, a click at 300 on a 1200-wide surface stores 0.25.
-        var x = Math.Clamp(point.X / PreviewSurface.ActualWidth, 0, 1);
-        // Y is measured from the top of the clicked page, and the Math.Max guard keeps a zero page
-        // height from causing a divide by zero.
-        var y = Math.Clamp((point.Y - page.Top) / Math.Max(1, page.Height), 0, 1);
-        var targetRole = _calibrationRole;
-        var profile = _session.LayoutProfile;
-        profile.IsEnabled = true;
-
-        // Any role click also fixes the first item row when none is set yet (FirstItemTop below
-        // zero); a description click always resets it.
-        if (targetRole == "Item description" || profile.FirstItemTop < 0)
-        {
-            profile.FirstItemPage = page.PageIndex;
-            // Snap to the real PDF text row, not the clicked image row. This is
-            // especially important on wrapped-line invoices where one product
-            // spans two or three text lines.
-            profile.FirstItemTop = _layoutReader.SnapToRowTop(_session.PdfPath, page.PageIndex, y);
-        }
-
-        switch (targetRole)
-        {
-            case "Item description":
-                profile.DescriptionX = x;
-                break;
-            case "Origin":
-                profile.OriginX = x;
-                profile.OriginMode = "Read origin from selected invoice column";
-                break;
-            case "Quantity":
-                profile.QuantityX = x;
-                break;
-            case "Net weight":
-                profile.NetMassX = x;
-                break;
-            case "Unit price":
-                profile.UnitPriceX = x;
-                break;
-            case "Line total / invoice value":
-                profile.LineValueX = x;
-                break;
-        }
-
-        // The role is cleared before samples are read, so a second click pans instead of
-        // remapping.
-        _calibrationRole = "";
-        UpdatePreviewCursor();
-        var sample = _layoutReader.GetFieldPreviewSamples(_session.PdfPath, profile);
-        var sampleText = sample.TryGetValue(targetRole, out var value) && !string.IsNullOrWhiteSpace(value) ? $" Captured: {value}." : "";
-        CalibrationStatusText.Text = $"✓ {targetRole} mapped at {x:P0}.{sampleText}";
-        StatusText.Text = $"{CalibrationStatusText.Text} Review it in the mapping window before applying.";
-        e.Handled = true;
-        Dispatcher.BeginInvoke(OpenReaderSetup, DispatcherPriority.Background);
     }
 
     private void PreviewSurface_MouseMove(object sender, MouseEventArgs e)

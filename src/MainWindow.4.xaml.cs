@@ -101,7 +101,7 @@ public partial class MainWindow
         }
 
         ProgressText.Text = $"{totalCandidates} read • {recorded.Count} ready • {review} review" + (pending <= 0 ? "" : $" • {pending} later");
-        var errors = _xml.GetValidationErrors(_session, _settings, validateForExport: false);
+        var errors = _xml.GetValidationErrors(_session, _settings, requireWholeInvoice: false);
         if (errors.Count == 0)
         {
             ReadyText.Text = review <= 0 && pending <= 0 ? "✓ Ready for export" : $"{recorded.Count} ready to export • {review} review left";
@@ -168,7 +168,7 @@ public partial class MainWindow
         // stale freight and weight would be checked.
         SyncHeaderFromUi();
         RecalculateRecordedValues(true);
-        var errors = _xml.GetValidationErrors(_session, _settings, validateForExport: false);
+        var errors = _xml.GetValidationErrors(_session, _settings, requireWholeInvoice: false);
         if (errors.Count > 0)
         {
             ModernDialog.Show(this, string.Join(Environment.NewLine, errors), "Not ready for export", MessageBoxButton.OK, MessageBoxImage.Warning);

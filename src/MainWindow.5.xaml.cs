@@ -47,11 +47,11 @@ public partial class MainWindow : Window
             PromptOriginIfNeeded();
 
             await ShowBusyAndRenderAsync("Preparing review items…", "Auto-approving only full product names you previously approved—never fuzzy or partial matches.");
-            int autoApproved = AutoApprovePreviouslyApprovedItems(progress: null);
+            int autoApproved = AutoApprovePreviouslyApprovedItems();
 
             // After auto-approval, the cursor moves to the first item that is not yet approved, so
             // the user starts on work that is still open.
-            MoveToNextReviewItem(skipApproved: true);
+            MoveToNextReviewItem(fromBeginning: true);
             RebindRecorded();
             ShowCurrentCandidate();
             RefreshTotals();
@@ -543,39 +543,6 @@ public partial class MainWindow : Window
         UpdateCurrentTransportBreakdown(_session.RecordedLines.All(x => x.SourceCandidateId != item.Id));
         RefreshCnSearch();
         ShowMarker(item.Marker, item.SourceOrder);
-        UpdateActionButtonStates();
-    }
-
-    private void ClearCurrentItem()
-    {
-        if (CnSearchPopup != null) CnSearchPopup.IsOpen = false;
-        _suppressEvents = true;
-        try
-        {
-            DescriptionText.Text = "";
-            OriginText.Text = "";
-            SelectedCnText.Text = "";
-            CnSearchText.Text = "";
-            QuantityText.Text = "";
-            InvoiceValueText.Text = "";
-            AllocatedFreightText.Text = "";
-            StatValueText.Text = "";
-            NetMassText.Text = "";
-            SuggestionCodeText.Text = "—";
-            SuggestionSourceText.Text = "Exact user approvals, then catalogue suggestions";
-            SuggestionSourceText.Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139));
-            SuggestionDescriptionText.Text = "No current item";
-            InterpretationText.Text = "";
-            PackUnderstandingText.Text = "";
-            CurrentItemText.Text = "Current item";
-            CurrentItemSourceText.Text = "No invoice item selected";
-            ItemCounterText.Text = "0 / 0";
-            UseSuggestionButton.IsEnabled = false;
-            RecordItemButton.Content = "Approve";
-            CancelEditButton.Visibility = Visibility.Collapsed;
-            _cnResults.Clear();
-        }
-        finally { _suppressEvents = false; }
         UpdateActionButtonStates();
     }
 

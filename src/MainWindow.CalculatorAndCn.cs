@@ -100,7 +100,6 @@ namespace IntrastatInvoiceAssistant
             QueueCnSearch();
         }
 
-
         /// <summary>
         /// Each call raises the search version and replaces the cancellation source, so only the
         /// newest query can update the result list.
@@ -132,88 +131,6 @@ namespace IntrastatInvoiceAssistant
             var previous = System.Threading.Interlocked.Exchange(ref _cnSearchCancellation, new System.Threading.CancellationTokenSource());
             previous?.Cancel();
             _ = RefreshCnSearchAsync(query, version, _cnSearchCancellation!.Token);
-        }
-
-        /// <summary>
-        /// Candidate values are read on the UI thread before any await, because the scoring runs on
-        /// a pool thread that must not touch the session or the controls.
-        /// </summary>
-        private async System.Threading.Tasks.Task RefreshCnSearchAsync(string query, int version, System.Threading.CancellationToken cancellationToken)
-        {
-            decimal quantity = 0;
-            string origin = "";
-
-            if (_session != null && _session.CurrentCandidateIndex >= 0 && _session.CurrentCandidateIndex < _session.Candidates.Count)
-            {
-                InvoiceItemCandidate current = _session.Candidates[_session.CurrentCandidateIndex];
-                quantity = current.Quantity;
-                origin = current.CountryOfOrigin;
-            }
-
-            var cnService = Cn;
-            try
-            {
-                // The gate lets only one scoring pass run at a time; a search cancelled while
-                // waiting returns without holding the gate.
-                await _cnSearchGate.WaitAsync(cancellationToken);
-            }
-            catch (System.OperationCanceledException)
-            {
-                return;
-            }
-
-            List<CnSearchResult> results;
-            try
-            {
-                // Rechecked after the wait, because a newer keystroke may have superseded this
-                // query while it was queued.
-                if (version != _cnSearchVersion || !string.Equals(query, CnSearchText.Text.Trim(), StringComparison.Ordinal))
-                    return;
-
-                results = await System.Threading.Tasks.Task.Run(() =>
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    var interpretation = GroceryProductInterpreter.Interpret(query, quantity, origin);
-                    return cnService.Search(query, 12, interpretation, cancellationToken);
-                }, cancellationToken);
-            }
-            catch (System.OperationCanceledException)
-            {
-                return;
-            }
-            catch
-            {
-                // Any other failure in scoring shows as "no match" rather than an error, and the
-                // gate is still released in the finally block.
-                results = new List<CnSearchResult>();
-            }
-            finally
-            {
-                _cnSearchGate.Release();
-            }
-
-            // Checked again after the await, because the user may have typed while scoring ran and
-            // stale results must not replace newer ones.
-            if (version != _cnSearchVersion || !string.Equals(query, CnSearchText.Text.Trim(), StringComparison.Ordinal)) return;
-
-            _cnResults.Clear();
-            foreach (CnSearchResult result in results)
-                _cnResults.Add(result);
-
-            CnResultsList.SelectedItem = null;
-            bool hasResults = _cnResults.Count > 0;
-            CnResultsList.Visibility = hasResults ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-            CnSearchStatePanel.Visibility = hasResults ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-            if (!hasResults)
-            {
-                // A one-character query gives a different hint, since the catalogue wants at least
-                // two letters.
-                CnSearchStateText.Text = query.Length < 2 ? "Keep typing" : "No matching CN code yet";
-                CnSearchStateHintText.Text = query.Length < 2
-                    ? "Enter at least two letters for catalogue matches."
-                    : "Continue typing or try another product word.";
-            }
-            CnSearchPopup.IsOpen = CnSearchText.IsKeyboardFocusWithin;
         }
 
         /// <summary>
@@ -263,75 +180,6 @@ namespace IntrastatInvoiceAssistant
             current.SelectedCnCode = current.SuggestedCnCode;
             SyncHeaderFromUi();
             StatusText.Text = $"CN {current.SuggestedCnCode} selected. Click Approve to confirm it.";
-        }
-
-        private void MoreButton_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (sender is not System.Windows.Controls.Button button || button.ContextMenu == null) return;
-            button.ContextMenu.PlacementTarget = button;
-            button.ContextMenu.IsOpen = true;
-        }
-
-        private void CnResults_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
-        {
-            // Keyboard moves through the result list set _navigatingCnResults, so arrowing through
-            // results does not commit each one.
-            if (_suppressEvents || _navigatingCnResults) return;
-            if (CnResultsList.SelectedItem is not CnSearchResult result) return;
-            CommitCnSearchResult(result);
-        }
-
-        private void CommitCnSearchResult(CnSearchResult result)
-        {
-            SelectedCnText.Text = result.Code;
-            if (_session != null && _session.CurrentCandidateIndex < _session.Candidates.Count)
-            {
-                var current = _session.Candidates[_session.CurrentCandidateIndex];
-                current.SelectedCnCode = result.Code;
-                current.SuggestedCnCode = result.Code;
-                current.SuggestedCnDescription = result.Description;
-                current.SuggestedCnSource = result.Source;
-                current.SuggestionScore = result.Score;
-                SuggestionCodeText.Text = result.Code;
-                SuggestionDescriptionText.Text = result.Description;
-                SuggestionSourceText.Text = result.Source;
-                SuggestionSourceText.Foreground = CnSourceBrush(result.Source);
-
-                // When the search text was words and not the item's own description, it is kept as
-                // the user's meaning of the product and reinterpreted from it.
-                string explicitMeaning = CnSearchText.Text.Trim();
-                string currentMeaning = string.IsNullOrWhiteSpace(DescriptionText.Text) ? current.Description : DescriptionText.Text.Trim();
-                if (explicitMeaning.Any(char.IsLetter) && !string.Equals(explicitMeaning, currentMeaning, StringComparison.OrdinalIgnoreCase))
-                {
-                    current.UserProductMeaning = explicitMeaning;
-                    var interpretation = GroceryProductInterpreter.Interpret(explicitMeaning, current.Quantity, current.CountryOfOrigin);
-                    if (!string.IsNullOrWhiteSpace(interpretation.UnderstoodAs))
-                    {
-                        current.InterpretedDescription = interpretation.UnderstoodAs;
-                        InterpretationText.Text = $"Understood as: {interpretation.UnderstoodAs}";
-                    }
-                }
-            }
-
-            CloseCnSearchResults(true);
-            SyncHeaderFromUi();
-            StatusText.Text = $"CN {result.Code} selected. Click Approve to confirm it.";
-        }
-
-        /// <summary>
-        /// Learns under the VAT number when one is present, otherwise under the supplier name, and
-        /// interprets the user's meaning ahead of the raw description.
-        /// </summary>
-        private void RememberCurrentCn(string code)
-        {
-            if (_session == null || _session.CurrentCandidateIndex >= _session.Candidates.Count) return;
-            var current = _session.Candidates[_session.CurrentCandidateIndex];
-            string supplier = string.IsNullOrWhiteSpace(VatNumberText.Text) ? SupplierText.Text : VatNumberText.Text;
-            current.SelectedCnCode = code;
-            var interpretation = GroceryProductInterpreter.Interpret(string.IsNullOrWhiteSpace(current.UserProductMeaning) ? current.Description : current.UserProductMeaning, current.Quantity, current.CountryOfOrigin);
-            Cn.Remember(supplier, current.Description, code, interpretation);
-            UpdateCnSourceStatus();
-            if (!string.IsNullOrWhiteSpace(interpretation.UnderstoodAs)) current.InterpretedDescription = interpretation.UnderstoodAs;
         }
     }
 }

@@ -33,29 +33,6 @@ public partial class MainWindow
             : "No columns set yet.";
     }
 
-    private void FreightMode_Changed(object sender, SelectionChangedEventArgs e)
-    {
-        if (_suppressEvents) return;
-        // The mode state is updated before recalculation so the breakdown reads the new mode.
-        UpdateFreightModeState();
-        UpdateCurrentTransportBreakdown(overwriteStat: true);
-        RecalculateRecordedValues();
-    }
-
-    private void Freight_TextChanged(object sender, TextChangedEventArgs e)
-    {
-        if (_suppressEvents) return;
-        UpdateCurrentTransportBreakdown(overwriteStat: true);
-        RecalculateRecordedValues();
-    }
-
-    private void InvoiceValue_TextChanged(object sender, TextChangedEventArgs e)
-    {
-        if (_suppressEvents) return;
-        UpdateCurrentTransportBreakdown(overwriteStat: true);
-        RefreshTotals();
-    }
-
     private void CurrentItemField_Changed(object sender, TextChangedEventArgs e)
     {
         if (_suppressEvents) return;
@@ -295,73 +272,6 @@ public partial class MainWindow
         }
     }
 
-    private void CommitOriginCountry(OriginCountryOption country, bool returnFocus = true)
-    {
-        // Set for the text write below. It is reset in finally before focus returns.
-        _updatingOriginCountry = true;
-        try
-        {
-            OriginText.Text = country.Code;
-            OriginText.CaretIndex = OriginText.Text.Length;
-            _originCountryBeforeEdit = country.Code;
-            OriginCountryPopup.IsOpen = false;
-
-            if (_session != null && _session.CurrentCandidateIndex >= 0 &&
-                _session.CurrentCandidateIndex < _session.Candidates.Count)
-            {
-                _session.Candidates[_session.CurrentCandidateIndex].CountryOfOrigin = country.Code;
-            }
-
-            SyncHeaderFromUi();
-            StatusText.Text = $"Origin set to {country.Name} ({country.Code}).";
-        }
-        finally
-        {
-            _updatingOriginCountry = false;
-        }
-
-        if (returnFocus)
-        {
-            OriginText.Focus();
-            OriginText.SelectAll();
-        }
-    }
-
-    private void RestoreOriginCountryBeforeEdit(bool returnFocus = true)
-    {
-        _updatingOriginCountry = true;
-        try
-        {
-            // This may be an empty string if no valid code was confirmed before the edit.
-            OriginText.Text = _originCountryBeforeEdit;
-            OriginCountryPopup.IsOpen = false;
-        }
-        finally
-        {
-            _updatingOriginCountry = false;
-        }
-
-        if (returnFocus)
-        {
-            OriginText.Focus();
-            OriginText.SelectAll();
-        }
-    }
-
-    private static OriginCountryOption? FindExactOriginCountry(string text)
-    {
-        var trimmed = (text ?? "").Trim();
-        // Case-insensitive match on code or full name. The first country in list order wins.
-        return OriginCountryOptions.FirstOrDefault(country =>
-            country.Code.Equals(trimmed, StringComparison.OrdinalIgnoreCase) ||
-            country.Name.Equals(trimmed, StringComparison.OrdinalIgnoreCase));
-    }
-
-    private static string NormalizeOriginCode(string text)
-    {
-        return FindExactOriginCountry(text)?.Code ?? "";
-    }
-
     private void RefreshLiveGroceryUnderstanding(InvoiceItemCandidate item, string description, bool recalculatePackWeight)
     {
         // The user's product meaning drives the "understood as" text. Pack and weight always come
@@ -417,28 +327,6 @@ public partial class MainWindow
         }
     }
 
-    private void SelectedCn_TextChanged(object sender, TextChangedEventArgs e)
-    {
-        if (_suppressEvents) return;
-        var digits = DigitsOnly(SelectedCnText.Text);
-        // CN codes are kept to 8 digits. Typing "0401 20-10 99" leaves "04012010".
-        if (digits.Length > 8) digits = digits[..8];
-        if (SelectedCnText.Text != digits)
-        {
-            _suppressEvents = true;
-            SelectedCnText.Text = digits;
-            SelectedCnText.CaretIndex = digits.Length;
-            _suppressEvents = false;
-        }
-    }
-
-    private void HeaderField_Changed(object sender, TextChangedEventArgs e)
-    {
-        if (_suppressEvents) return;
-        SyncHeaderFromUi();
-        RefreshTotals();
-    }
-
     private void UpdateFreightModeState()
     {
         var mode = FreightModeCombo.SelectedItem?.ToString() ?? "Transport treatment needs review";
@@ -482,7 +370,7 @@ public partial class MainWindow
         }
     }
 
-    private void RecalculateRecordedValues(bool refreshUi = true)
+    private void RecalculateRecordedValues(bool rebind = true)
     {
         if (_session == null) return;
         PullHeaderFromUi();
@@ -537,7 +425,7 @@ public partial class MainWindow
                 difference = _session.RecordedLines.Sum(x => x.StatisticalValue) - invoiceLevelBasis;
             }
         }
-        if (refreshUi)
+        if (rebind)
         {
             RebindRecorded();
             SyncHeaderFromUi();
@@ -583,40 +471,6 @@ public partial class MainWindow
 
         // Last resort, which may also be 0 when nothing is recorded.
         return _session.RecordedLines.Sum(x => x.InvoiceValue);
-    }
-
-    private void RebindRecorded(bool showLastPage = false)
-    {
-        _recorded.Clear();
-        if (_session != null)
-        {
-            // Candidate Ids must be unique, because ToDictionary throws on a duplicate key.
-            var recordingOrder = _session.Candidates.ToDictionary(x => x.Id, x => x.SourceOrder);
-            foreach (var saved in _session.RecordedLines)
-            {
-                // LineNo is only taken from a positive source order. Otherwise the saved number
-                // stays.
-                if (recordingOrder.TryGetValue(saved.SourceCandidateId, out var lineNo) && lineNo > 0)
-                {
-                    saved.LineNo = lineNo;
-                }
-            }
-            // Lines without a positive number go last, and ties are ordered by description. This
-            // replaces the session list with a new list.
-            _session.RecordedLines = _session.RecordedLines
-                .OrderBy(x => x.LineNo <= 0 ? int.MaxValue : x.LineNo)
-                .ThenBy(x => x.Description)
-                .ToList();
-            foreach (var line in _session.RecordedLines)
-                _recorded.Add(line);
-        }
-        RenderReadyHighlights();
-        if (showLastPage && _recorded.Count > 0)
-        {
-            RecordedGrid.SelectedItem = _recorded[^1];
-            RecordedGrid.ScrollIntoView(_recorded[^1]);
-        }
-        RefreshTotals();
     }
 
     private sealed record OriginCountryOption(string Code, string Name)

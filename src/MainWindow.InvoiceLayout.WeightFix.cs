@@ -4,19 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace IntrastatInvoiceAssistant;
 
 public partial class MainWindow
 {
-    private void ResetLayout_Click(object sender, RoutedEventArgs e)
-    {
-        if (_session == null) return;
-        if (ModernDialog.Show(this, "Reset the invoice column positions and return to automatic detection?", "Reset invoice layout", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        // A fresh profile has no columns set, which DescribeLayout reports as automatic detection.
-        _session.LayoutProfile = new InvoiceLayoutProfile();
-        CalibrationStatusText.Text = "Automatic layout detection is active.";
-    }
 
     private async void ApplyLayout_Click(object sender, RoutedEventArgs e)
     {
@@ -185,21 +178,6 @@ public partial class MainWindow
         };
     }
 
-    private static string DescribeLayout(InvoiceLayoutProfile p)
-    {
-        // A profile that is neither enabled nor has a description column counts as automatic
-        // detection.
-        if (!p.IsEnabled && !p.HasDescription) return "Automatic layout detection is active.";
-        var parts = new List<string>();
-        if (p.HasDescription) parts.Add("item name");
-        if (p.HasOrigin) parts.Add("origin");
-        if (p.HasQuantity) parts.Add("quantity");
-        if (p.HasNetMass) parts.Add("net weight");
-        if (p.HasUnitPrice) parts.Add("unit price");
-        if (p.HasLineValue) parts.Add("line total");
-        return parts.Count == 0 ? "No columns set yet." : "Columns set: " + string.Join(", ", parts) + ".";
-    }
-
     private void FreightMode_Changed(object sender, SelectionChangedEventArgs e)
     {
         // _suppressEvents is set while the UI is filled from code, so these handlers do not
@@ -222,76 +200,5 @@ public partial class MainWindow
         if (_suppressEvents) return;
         UpdateCurrentTransportBreakdown(true);
         RefreshTotals();
-    }
-
-    private void CurrentItemField_Changed(object sender, TextChangedEventArgs e)
-    {
-        if (_suppressEvents) return;
-
-        if (_session != null && _session.CurrentCandidateIndex >= 0 && _session.CurrentCandidateIndex < _session.Candidates.Count)
-        {
-            var item = _session.Candidates[_session.CurrentCandidateIndex];
-
-            if (sender == DescriptionText)
-            {
-                string text = DescriptionText.Text.Trim();
-                item.Description = text;
-                // Editing the name drops any user-given product meaning, since it described the
-                // old text.
-                item.UserProductMeaning = "";
-                string oldSuggestion = item.SuggestedCnCode;
-                RefreshLiveGroceryUnderstanding(item, text, showPopup: true);
-
-                string supplierKey = string.IsNullOrWhiteSpace(VatNumberText.Text) ? SupplierText.Text : VatNumberText.Text;
-                var interpretation = GroceryProductInterpreter.Interpret(text, item.Quantity, item.CountryOfOrigin);
-                var suggestion = Cn.Suggest(supplierKey, text, interpretation);
-                if (suggestion != null)
-                {
-                    item.SuggestedCnCode = suggestion.Code;
-                    item.SuggestedCnDescription = suggestion.Description;
-                    item.SuggestedCnSource = suggestion.Source;
-                    item.SuggestionScore = suggestion.Score;
-                    SuggestionCodeText.Text = suggestion.Code;
-                    SuggestionDescriptionText.Text = suggestion.Description;
-                    SuggestionSourceText.Text = suggestion.Source;
-                    SuggestionSourceText.Foreground = CnSourceBrush(suggestion.Source);
-                    // Only replaces the chosen CN when it is empty or still equals the previous
-                    // suggestion, so a code the user typed is kept.
-                    if (string.IsNullOrWhiteSpace(SelectedCnText.Text) || SelectedCnText.Text == oldSuggestion)
-                        SelectedCnText.Text = suggestion.Code;
-                }
-                else
-                {
-                    item.SuggestedCnCode = "";
-                    item.SuggestedCnDescription = "";
-                    item.SuggestedCnSource = "";
-                    item.SuggestionScore = 0;
-                    SuggestionCodeText.Text = "No suggestion";
-                    SuggestionSourceText.Text = "No exact user-approved name • manual approval required";
-                    SuggestionSourceText.Foreground = new SolidColorBrush(Color.FromRgb(100,116,139));
-                    SuggestionDescriptionText.Text = "Search for the correct CN";
-                }
-            }
-            else if (sender == QuantityText)
-            {
-                // Negative or unparsable input is floored at 0.
-                item.Quantity = Math.Max(0, ParseDecimal(QuantityText.Text));
-                RefreshLiveGroceryUnderstanding(item, DescriptionText.Text.Trim(), showPopup: true);
-            }
-            else if (sender == NetMassText)
-            {
-                item.NetMass = Math.Max(0, ParseDecimal(NetMassText.Text));
-                // A typed net mass is marked as not derived from pack size.
-                item.NetMassCalculatedFromPack = false;
-            }
-            else if (sender == OriginText)
-            {
-                item.CountryOfOrigin = OriginText.Text.Trim().ToUpperInvariant();
-            }
-        }
-
-        // Runs for every sender, including when no candidate is current, so header fields stay in
-        // sync.
-        SyncHeaderFromUi();
     }
 }

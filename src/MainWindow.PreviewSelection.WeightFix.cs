@@ -9,95 +9,6 @@ namespace IntrastatInvoiceAssistant;
 
 public partial class MainWindow
 {
-    /// <summary>
-    /// Ends either a pan or a marker-fix drag; a pan takes priority so releasing after panning
-    /// never creates a marker selection.
-    /// </summary>
-    private void PreviewSurface_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
-    {
-        if (_previewPanning)
-        {
-            _previewPanning = false;
-            if (Mouse.Captured == PreviewSurface) PreviewSurface.ReleaseMouseCapture();
-            UpdatePreviewCursor();
-            e.Handled = true;
-            return;
-        }
-        // Only a drag started in marker-fix mode with a loaded session becomes a selection; other
-        // releases fall through untouched.
-        if (!_markerFixMode || !_markerSelectionDragging || _session == null) { return; }
-
-        Point position = e.GetPosition(PreviewSurface);
-        // Draws the final rectangle at the release point before capture is released, so the orange
-        // box matches the stored region.
-        UpdateMarkerSelectionRectangle(position);
-        _markerSelectionDragging = false;
-        PreviewSurface.ReleaseMouseCapture();
-
-        double left = Math.Min(_markerSelectionStart.X, position.X);
-        double top = Math.Min(_markerSelectionStart.Y, position.Y);
-        double width = Math.Abs(position.X - _markerSelectionStart.X);
-        double height = Math.Abs(position.Y - _markerSelectionStart.Y);
-        // Boxes under 8 by 6 surface units are treated as accidental clicks rather than a product
-        // name.
-        if (width < 8 || height < 6)
-        {
-            StatusText.Text = "Selection is too small. Drag a box around the actual product name.";
-            SelectionBorder.Visibility = Visibility.Collapsed;
-            e.Handled = true;
-            return;
-        }
-
-        // The page is chosen from where the drag started; a box crossing into the next page is
-        // clipped to this page below.
-        var page = GetPageAtSurfaceY(_markerSelectionStart.Y);
-        double clampedStrip = Math.Clamp(top, page.top, page.top + page.height);
-        double clampedBottom = Math.Clamp(top + height, page.top, page.top + page.height);
-        // After clipping, fewer than 5 units of height left means the box lay mostly outside the
-        // starting page.
-        if (clampedBottom - clampedStrip < 5)
-        {
-            StatusText.Text = "Keep the marker selection inside one PDF page.";
-            SelectionBorder.Visibility = Visibility.Collapsed;
-            e.Handled = true;
-            return;
-        }
-        // Stores the region as fractions of the page so it is independent of zoom. Left and width
-        // use the full surface width, top and height the page's own strip; e.g. a box 100 units
-        // below a page top of 1200 on a 1000-unit page gives Top 0.1. The .002 floor keeps width
-        // and height from reaching zero.
-        _currentPdfPage = page.page;
-        _pendingMarkerSelection = new PdfMarker
-        {
-            PageNumber = page.page,
-            Left = Math.Clamp(left / PreviewSurface.ActualWidth, 0, 1),
-            Top = Math.Clamp((clampedStrip - page.top) / Math.Max(1, page.height), 0, 1),
-            Width = Math.Clamp(width / PreviewSurface.ActualWidth, .002, 1),
-            Height = Math.Clamp((clampedBottom - clampedStrip) / Math.Max(1, page.height), .002, 1)
-        };
-
-        // A read failure still shows the confirm panel, with empty text, so Apply refuses it and
-        // the user can redraw.
-        try
-        {
-            _pendingMarkerSelectionText = _layoutReader.ExtractTextInRegion(_session.PdfPath, _pendingMarkerSelection);
-        }
-        catch (Exception exception)
-        {
-            _pendingMarkerSelectionText = "";
-            StatusText.Text = "Could not read the selected PDF area: " + exception.Message;
-        }
-
-        SelectedPdfText.Text = string.IsNullOrWhiteSpace(_pendingMarkerSelectionText)
-            ? "No selectable PDF text was found inside this box. Redraw around the product text."
-            : _pendingMarkerSelectionText;
-
-        // Nothing changes on the candidate yet; the selection only takes effect from
-        // ApplyMarkerFix_Click.
-        SelectionConfirmPanel.Visibility = Visibility.Visible;
-        SelectionInstructionText.Text = "Check the orange box and selected text below. Apply only when both point to the real product.";
-        e.Handled = true;
-    }
 
     private void UpdateMarkerSelectionRectangle(Point current)
     {
@@ -138,19 +49,6 @@ public partial class MainWindow
         SelectionInstructionText.Text = "Drag an orange box around the correct PRODUCT NAME. You will see the exact PDF text before anything changes.";
         PreviewSurface.Cursor = Cursors.Arrow;
         StatusText.Text = "Fix Marker: drag around the real product name on the PDF. Nothing is changed until you press Use this selection.";
-    }
-
-    private void RedrawMarkerFix_Click(object sender, RoutedEventArgs e)
-    {
-        // Entering fix mode first lets Redraw work even when fix mode has already ended.
-        if (!_markerFixMode) BeginMarkerFix();
-        _pendingMarkerSelection = null;
-        _pendingMarkerSelectionText = "";
-        SelectionBorder.Visibility = Visibility.Collapsed;
-        SelectionConfirmPanel.Visibility = Visibility.Collapsed;
-        SelectionInstructionPanel.Visibility = Visibility.Visible;
-        SelectionInstructionText.Text = "Redraw the orange box around only the correct product name.";
-        PreviewSurface.Cursor = Cursors.Arrow;
     }
 
     private void CancelMarkerFix_Click(object sender, RoutedEventArgs e)
@@ -197,19 +95,5 @@ public partial class MainWindow
         EndMarkerFix("Marker and product name updated from your PDF selection. Check origin, value and net weight, then approve.");
         ShowCurrentCandidate();
         RefreshTotals();
-    }
-
-    private void EndMarkerFix(string status)
-    {
-        _markerFixMode = false;
-        _markerSelectionDragging = false;
-        _pendingMarkerSelection = null;
-        _pendingMarkerSelectionText = "";
-        if (Mouse.Captured == PreviewSurface) PreviewSurface.ReleaseMouseCapture();
-        SelectionBorder.Visibility = Visibility.Collapsed;
-        SelectionInstructionPanel.Visibility = Visibility.Collapsed;
-        SelectionConfirmPanel.Visibility = Visibility.Collapsed;
-        UpdatePreviewCursor();
-        StatusText.Text = status;
     }
 }

@@ -194,26 +194,6 @@ namespace IntrastatInvoiceAssistant
             ShowCurrentCandidate();
         }
 
-        private void DoLaterItem_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (!EnsureRequiredSetup()) return;
-            if (_session == null || _session.CurrentCandidateIndex >= _session.Candidates.Count) return;
-            var item = _session.Candidates[_session.CurrentCandidateIndex];
-
-            // Deferring an approved item withdraws its recorded row, so an item is never both
-            // ready and pending.
-            _session.RecordedLines.RemoveAll(x => x.SourceCandidateId == item.Id);
-            // The id is added only once, so deferring the same item twice leaves one pending
-            // entry.
-            if (!_session.PendingCandidateIds.Contains(item.Id)) _session.PendingCandidateIds.Add(item.Id);
-            SyncHeaderFromUi();
-            RebindRecorded(false);
-            MoveToNextReviewItem(false);
-            ShowCurrentCandidate();
-            RefreshTotals();
-            StatusText.Text = $"Saved ‘{item.Description}’ for later. Review continues forward; use Skipped or Ctrl+L whenever you want to return.";
-        }
-
         private void IgnoreItem_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (!EnsureRequiredSetup()) return;
@@ -267,91 +247,6 @@ namespace IntrastatInvoiceAssistant
             SyncHeaderFromUi();
             RefreshTotals();
             StatusText.Text = "Ignored and learned as a non-product line. Remove learned rules from More → Learned ignore rules or Settings.";
-        }
-
-        private void PreviousItem_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (_markerFixMode) EndMarkerFix("Marker correction cancelled.");
-            if (_session == null || _session.Candidates.Count == 0) return;
-            // From the past-the-end position, Previous goes back to the last candidate.
-            if (_session.CurrentCandidateIndex >= _session.Candidates.Count)
-                _session.CurrentCandidateIndex = _session.Candidates.Count - 1;
-            else
-                _session.CurrentCandidateIndex = Math.Max(0, _session.CurrentCandidateIndex - 1);
-            ShowCurrentCandidate();
-            StatusText.Text = "Moved the PDF marker back to the previous extracted row.";
-        }
-
-        private void NextItem_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (_markerFixMode) EndMarkerFix("Marker correction cancelled.");
-            if (_session == null || _session.Candidates.Count == 0) return;
-            // Next never goes past the last candidate; only approving, deferring or ignoring can
-            // move the review past the end.
-            if (_session.CurrentCandidateIndex < 0)
-                _session.CurrentCandidateIndex = 0;
-            else
-                _session.CurrentCandidateIndex = Math.Min(_session.Candidates.Count - 1, _session.CurrentCandidateIndex + 1);
-            ShowCurrentCandidate();
-            StatusText.Text = "Moved to the next extracted product row and loaded its values.";
-        }
-
-        private void LastSkippedItem_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (_session == null) return;
-            var recordedIds = _session.RecordedLines.Select(x => x.SourceCandidateId).ToHashSet();
-            // Picks the most recently deferred id that is still unrecorded and still a candidate;
-            // Guid.Empty means there is none.
-            Guid lastSkippedId = _session.PendingCandidateIds
-                .LastOrDefault(id => !recordedIds.Contains(id) && _session.Candidates.Any(x => x.Id == id));
-
-            if (lastSkippedId == Guid.Empty)
-            {
-                UpdateActionButtonStates();
-                return;
-            }
-
-            _session.CurrentCandidateIndex = _session.Candidates.FindIndex(x => x.Id == lastSkippedId);
-            ShowCurrentCandidate();
-            StatusText.Text = $"Opened the last skipped invoice row: {_session.Candidates[_session.CurrentCandidateIndex].SourceOrder}.";
-        }
-
-        private void EditRecorded_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            if (RecordedGrid.SelectedItem is not IntrastatLine line)
-            {
-                ModernDialog.Show(this, "Select a recorded DataGrid row first.", "Edit recorded entry",
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-                return;
-            }
-            BeginEditRecordedLine(line);
-        }
-
-        private void RecordedGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            if (RecordedGrid.SelectedItem is IntrastatLine line) BeginEditRecordedLine(line);
-        }
-
-        private void RecordedGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
-        {
-            UpdateActionButtonStates();
-        }
-
-        private void BeginEditRecordedLine(IntrastatLine line)
-        {
-            if (_session == null) return;
-            // A recorded row links to its candidate by id, so a candidate that has since been
-            // ignored cannot be edited from here.
-            int index = _session.Candidates.FindIndex(x => x.Id == line.SourceCandidateId);
-            if (index < 0)
-            {
-                ModernDialog.Show(this, "The original extracted invoice row for this entry could not be located.", "Edit recorded entry",
-                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                return;
-            }
-            _session.CurrentCandidateIndex = index;
-            ShowCurrentCandidate();
-            StatusText.Text = $"Editing recorded row {line.LineNo}. Change any value and click ‘Update recorded item’.";
         }
     }
 }

@@ -41,8 +41,6 @@ public partial class MainWindow
         string Status,
         string Detail);
 
-    private sealed record OriginCountryOption(string Code, string Name);
-
     /// <summary>
     /// Field order and types follow the Win32 GESTUREINFO layout, so reordering or resizing any
     /// field changes the marshalled layout.
