@@ -1,3 +1,4 @@
+using System.IO;
 using PdfPigDocument = UglyToad.PdfPig.PdfDocument;
 
 namespace IntrastatInvoiceAssistant.Services;

@@ -1,3 +1,4 @@
+using System.IO;
 using IntrastatInvoiceAssistant.Models;
 
 namespace IntrastatInvoiceAssistant.Services;
