@@ -1295,7 +1295,7 @@ public sealed class CnCatalogService
         return matches;
     }
 
-    private static bool TokensLookSame(string first, string second)
+    internal static bool TokensLookSame(string first, string second)
     {
         if (first.Equals(second, StringComparison.OrdinalIgnoreCase)) return true;
         // Extremely short words are too fragile for fuzzy correction.

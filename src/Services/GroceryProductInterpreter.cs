@@ -182,35 +182,16 @@ public static class GroceryProductInterpreter
     private static bool WordsMatch(string token, string word, bool fuzzy)
     {
         if (IsPluralOf(token, word) || IsPluralOf(word, token)) return true;
-        // Short words and the condition and form words are never corrected: "PASTE" is no "PASTA".
+        // The CN search's edit-distance rule; short words and the condition and form words are
+        // never corrected, as "PASTE" is no "PASTA".
         if (!fuzzy || token.Length < 5 || word.Length < 5 || token.Any(char.IsDigit) ||
             ConditionWords.Concat(FormWords).Any(x => x.Words.Contains(token))) return false;
-        var distance = LevenshteinDistance(token, word);
-        var longest = Math.Max(token.Length, word.Length);
-        // The same edit-distance rule as the CN catalogue search: 1 up to 5 letters, then 2 as
-        // long as it is at most 25% of the longer word (20% past 9 letters).
-        if (longest <= 5) return distance <= 1;
-        if (longest <= 9) return distance <= 2 && (double)distance / longest <= .25;
-        return distance <= 2 && (double)distance / longest <= .2;
+        return CnCatalogService.TokensLookSame(token, word);
     }
 
     private static bool IsPluralOf(string plural, string word) =>
         plural == word || plural == word + "S" || plural == word + "ES" ||
         (word.EndsWith('Y') && plural == word[..^1] + "IES");
-
-    private static int LevenshteinDistance(string a, string b)
-    {
-        var previous = Enumerable.Range(0, b.Length + 1).ToArray();
-        var current = new int[b.Length + 1];
-        for (var i = 1; i <= a.Length; i++)
-        {
-            current[0] = i;
-            for (var j = 1; j <= b.Length; j++)
-                current[j] = Math.Min(Math.Min(current[j - 1] + 1, previous[j] + 1), previous[j - 1] + (a[i - 1] == b[j - 1] ? 0 : 1));
-            (previous, current) = (current, previous);
-        }
-        return previous[b.Length];
-    }
 
     /// <summary>
     /// A pack such as "12 X 500G" or "5KG": the kg of one unit, and the total for the quantity.
