@@ -46,6 +46,8 @@ public static class GroceryProductInterpreter
         ("Whole", ["WHOLE"])
     ];
 
+    private static readonly HashSet<string> ProcessingForms = ["Ground/powder", "Crushed/coarse", "Paste/puree", "Oil", "Juice"];
+
     private static readonly Dictionary<string, string> SearchWordsOfLabel = new()
     {
         ["Fresh/chilled"] = "fresh chilled", ["Frozen"] = "frozen", ["Dried"] = "dried", ["Preserved"] = "prepared preserved",
@@ -82,7 +84,7 @@ public static class GroceryProductInterpreter
         "condensed milk|milk condensed|||", "evaporated milk|milk evaporated|||", "uht milk|milk|LONG LIFE MILK|||", "cheese||PANEER|||",
         "butter||||", "clarified butter ghee|butter ghee|GHEE,DESI GHEE|||", "soy sauce|soya sauce|SOYA SAUCE,TOYO|||", "fish sauce||PATIS|||",
         "oyster sauce||||", "tomato ketchup|tomato ketchup sauce|KETCHUP,TOMATO SAUCE|||", "banana ketchup|ketchup sauce|BANANA SAUCE|||",
-        "mayonnaise||MAYO|||", "vinegar||SUKA|||", "fruit juice||JUICE,MANGO JUICE,ORANGE JUICE|||Juice", "coconut water||||",
+        "mayonnaise||MAYO|||", "vinegar||SUKA|||", "fruit juice||JUICE,MANGO JUICE,ORANGE JUICE||Juice", "coconut water||||",
         "honey||||", "jaggery|cane sugar|GUR,PANELA|||", "peanut butter|groundnut peanut|||", "monosodium glutamate|glutamate|MSG,AJINOMOTO|||",
         "stock cubes|soups broths|STOCK CUBE,BOUILLON|||", "vermicelli|pasta vermicelli|SEVIYAN|||", "chicken meat|chicken|CHICKEN|F|",
         "goat meat|goat meat|MUTTON,GOAT|F|", "lamb meat|sheep lamb meat|LAMB|F|", "beef meat|bovine meat|BEEF|F|", "prawns shrimp|shrimps prawns|PRAWNS,PRAWN,SHRIMPS,SHRIMP|F|",
@@ -126,15 +128,18 @@ public static class GroceryProductInterpreter
         }
 
         var condition = ConditionWords.FirstOrDefault(x => x.Words.Any(tokens.Contains)).Label;
-        if (condition is null && commodity.Condition.Length > 0)
+        var readForm = FormWords.FirstOrDefault(x => x.Words.Any(tokens.Contains)).Label;
+        // A commodity's default condition applies only when no processing form was read.
+        if (condition is null && commodity.Condition.Length > 0 && !ProcessingForms.Contains(readForm ?? ""))
         {
             condition = commodity.Condition;
             result.ConditionInferred = condition == "Fresh/chilled";
         }
-        var form = FormWords.FirstOrDefault(x => x.Words.Any(tokens.Contains)).Label ?? commodity.Form;
+        var form = readForm ?? commodity.Form;
 
         result.Commodity = commodity.Key;
-        result.ExactCommodityRecognized = true;
+        // A commodity found through the misspelling rule is not recognised exactly.
+        result.ExactCommodityRecognized = !fuzzy;
         result.UsedFuzzyMatch = fuzzy;
         result.Condition = condition ?? "";
         result.PhysicalForm = form;

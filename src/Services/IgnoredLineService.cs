@@ -76,9 +76,11 @@ public sealed class IgnoredLineService
     private static bool IsNonProduct(InvoiceItemCandidate item)
     {
         var text = item.Description;
-        if (InvoiceTextRules.IsHardBoundary(text) || InvoiceTextRules.IsTransport(text)) return true;
-        // A row with a value or quantity is kept even when its text is poor, so no product is lost.
-        return !InvoiceTextRules.IsUsefulProductDescription(text) && item.InvoiceValue == 0 && item.Quantity == 0;
+        if (InvoiceTextRules.IsTransport(text)) return true;
+        // A row with a value or quantity is kept even when its text is poor or names a total, so
+        // no product is lost.
+        if (item.InvoiceValue != 0 || item.Quantity != 0) return false;
+        return InvoiceTextRules.IsHardBoundary(text) || !InvoiceTextRules.IsUsefulProductDescription(text);
     }
 
     /// <summary>The supplier's VAT number, else its name, as the storage normalises keys.</summary>

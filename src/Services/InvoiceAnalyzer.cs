@@ -20,6 +20,7 @@ public sealed class InvoiceAnalyzer
     private static readonly Regex DateWordRegex = new(@"\b(DATE|DATUM|DATA|FACTUURDATUM)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex AmountRegex = new(@"^[-+]?\d[\d.,]*$", RegexOptions.Compiled);
     private static readonly Regex TotalRegex = new(@"\b(GRAND\s+TOTAL|INVOICE\s+TOTAL|AMOUNT\s+DUE|TOTAL|TOTAAL|TOTALE|FACTUURBEDRAG)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex WeightOrQuantityRegex = new(@"\b(WEIGHT|GEWICHT|PESO|KGS?|QTY|QUANTITY|QUANTIT[AÀ]|AANTAL)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex GrossWeightRegex = new(@"\b(GROSS\s*WEIGHT|BRUTO\s*GEWICHT|BRUTOGEWICHT|PESO\s+LORDO)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private readonly InvoiceLayoutReader _reader = new();
@@ -55,7 +56,8 @@ public sealed class InvoiceAnalyzer
         }
         else candidates = ReadLooseRows(lines, mode);
 
-        return new InvoiceSession { PdfPath = pdfPath, Header = header, Candidates = candidates, LayoutProfile = new(), CurrentCandidateIndex = 0 };
+        // The detected columns stay on the session, not enabled, so Reader setup starts from them.
+        return new InvoiceSession { PdfPath = pdfPath, Header = header, Candidates = candidates, LayoutProfile = detected ?? new(), CurrentCandidateIndex = 0 };
     }
 
     private static void ReadHeader(IReadOnlyList<PdfTextCache.TextLine> lines, AppSettings settings, InvoiceHeader header)
@@ -64,7 +66,8 @@ public sealed class InvoiceAnalyzer
         var first = lines.FirstOrDefault(x => x.Page == 1 && x.Text.Count(char.IsLetter) >= 3 && !InvoiceTextRules.IsNoise(FirstBlock(x)));
         if (first is not null) header.SupplierName = FirstBlock(first);
 
-        var words = lines.SelectMany(x => x.Words).Select(x => x.Text.Trim(',', ';', ':', '(', ')').ToUpperInvariant()).ToList();
+        var printed = lines.SelectMany(x => x.Words).Select(x => x.Text.Trim(',', ';', ':', '(', ')')).ToList();
+        var words = printed.Select(x => x.ToUpperInvariant()).ToList();
         var buyerCountry = (settings.BuyerVatCountry ?? "").Trim().ToUpperInvariant();
         for (var i = 0; i < words.Count && header.SupplierVatNumber.Length == 0; i++)
         {
@@ -96,9 +99,11 @@ public sealed class InvoiceAnalyzer
             header.Period = invoiceDate.ToString("MM/yyyy", CultureInfo.InvariantCulture);
         }
 
-        var currency = words.FirstOrDefault(Currencies.Contains) ?? (words.Any(x => x.Contains('€')) ? "EUR" : null);
+        // Currency and delivery-terms codes count as printed (upper case), so the Dutch "dat" or
+        // the English "try" is no code.
+        var currency = printed.FirstOrDefault(Currencies.Contains) ?? (words.Any(x => x.Contains('€')) ? "EUR" : null);
         if (currency is not null) header.Currency = currency;
-        var terms = words.FirstOrDefault(Incoterms.Contains);
+        var terms = printed.FirstOrDefault(Incoterms.Contains);
         if (terms is not null)
         {
             header.TermsOfDelivery = terms;
@@ -113,14 +118,16 @@ public sealed class InvoiceAnalyzer
         {
             var amount = LastAmount(line, mode, "Money");
             if (amount <= 0) continue;
-            if (InvoiceTextRules.IsTransport(line.Text))
+            // A total line is a total before it is a transport line, and one that names a weight
+            // or a quantity is no invoice total.
+            if (TotalRegex.IsMatch(line.Text) && !line.Text.Contains("SUBTOTAL", StringComparison.OrdinalIgnoreCase) && !WeightOrQuantityRegex.IsMatch(line.Text))
+                header.DetectedInvoiceTotal = Math.Max(header.DetectedInvoiceTotal, amount);
+            else if (InvoiceTextRules.IsTransport(line.Text))
             {
                 header.FreightOrInsurance += amount;
                 freightLines.Add(line.Text);
             }
             else if (GrossWeightRegex.IsMatch(line.Text)) header.GrossWeight = LastAmount(line, mode, "Weight");
-            else if (TotalRegex.IsMatch(line.Text) && !line.Text.Contains("SUBTOTAL", StringComparison.OrdinalIgnoreCase))
-                header.DetectedInvoiceTotal = Math.Max(header.DetectedInvoiceTotal, amount);
         }
         if (freightLines.Count == 0) return;
         header.FreightMode = "Separate freight detected on invoice";
@@ -129,7 +136,7 @@ public sealed class InvoiceAnalyzer
 
     /// <summary>
     /// Rows of an invoice without a recognisable table header: a useful description followed by
-    /// its numbers (quantity, unit price, line value; the last is the value).
+    /// its numbers (quantity, unit price, line value; the first is the quantity, the last the value).
     /// </summary>
     private static List<InvoiceItemCandidate> ReadLooseRows(IReadOnlyList<PdfTextCache.TextLine> lines, string mode)
     {
@@ -145,10 +152,11 @@ public sealed class InvoiceAnalyzer
             var numbers = line.Words.Reverse().TakeWhile(x => AmountRegex.IsMatch(x.Text)).Reverse().ToList();
             var descriptionWords = line.Words.Take(line.Words.Count - numbers.Count).ToList();
             var description = InvoiceTextRules.CleanDescription(string.Join(" ", descriptionWords.Select(x => x.Text)));
-            if (numbers.Count == 0 || !InvoiceTextRules.IsUsefulProductDescription(description)) continue;
+            // A loose row needs its quantity and its value.
+            if (numbers.Count < 2 || !InvoiceTextRules.IsUsefulProductDescription(description)) continue;
 
             var value = InvoiceNumberParser.ParseField(numbers[^1].Text, mode, "Money");
-            var quantity = numbers.Count >= 2 ? InvoiceNumberParser.ParseField(numbers[0].Text, mode, "Quantity") : 0m;
+            var quantity = InvoiceNumberParser.ParseField(numbers[0].Text, mode, "Quantity");
             var item = new InvoiceItemCandidate
             {
                 SourceOrder = items.Count + 1,

@@ -24,6 +24,7 @@ public sealed class InvoiceLayoutReader
     private static readonly Regex LineValueHeaderRegex = new(@"^(AMOUNT|TOTAL|TOTAAL|TOTALE|BEDRAG|IMPORTO|VALUE)$", RegexOptions.Compiled);
     private static readonly Regex WeightHeaderRegex = new(@"^(WEIGHT|GEWICHT|PESO|NETT)$", RegexOptions.Compiled);
     private static readonly Regex OriginHeaderRegex = new(@"^(ORIGIN|ORIGINE|HERKOMST|COO)$", RegexOptions.Compiled);
+    private static readonly Regex SubtotalRegex = new(@"\bSUB\s*TOTA(?:L|AL|LE)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private sealed class Row
     {
@@ -137,16 +138,27 @@ public sealed class InvoiceLayoutReader
         var anchorRole = layout.HasLineValue ? LineValueRole : layout.HasUnitPrice ? UnitPriceRole : layout.HasQuantity ? QuantityRole : null;
 
         Row? current = null;
+        var endedPage = 0;
         foreach (var line in snapshot.Lines)
         {
-            if (line.Page < layout.FirstItemPage) continue;
+            if (line.Page < layout.FirstItemPage || line.Page == endedPage) continue;
             if (line.Page == layout.FirstItemPage && layout.FirstItemTop >= 0 && line.Bottom < layout.FirstItemTop + 0.001) continue;
             if (ProfileFromHeader(line) is not null) continue;
-            if (InvoiceTextRules.IsHardBoundary(line.Text)) break;
 
-            var cells = SplitIntoColumns(line, columns);
+            var (cells, inDescriptionColumn) = SplitIntoColumns(line, columns);
             var description = cells.GetValueOrDefault(DescriptionRole, "");
-            if (description.Length > 0 && InvoiceTextRules.IsNoise(description)) continue;
+            // A line with a description and its quantity or value in the table's columns (each of
+            // the two that the table has) is a product row, whatever words its description holds.
+            var productRow = inDescriptionColumn && (layout.HasQuantity || layout.HasLineValue) &&
+                (!layout.HasQuantity || cells.ContainsKey(QuantityRole)) && (!layout.HasLineValue || cells.ContainsKey(LineValueRole));
+            if (!productRow && InvoiceTextRules.IsHardBoundary(line.Text))
+            {
+                // A subtotal ends the rows of its page only; any other total ends the table.
+                if (!SubtotalRegex.IsMatch(line.Text)) break;
+                endedPage = line.Page;
+                continue;
+            }
+            if (!productRow && description.Length > 0 && InvoiceTextRules.IsNoise(description)) continue;
             if (InvoiceTextRules.IsTransport(line.Text)) continue;
 
             var startsRow = anchorRole is null || cells.ContainsKey(anchorRole);
@@ -156,7 +168,7 @@ public sealed class InvoiceLayoutReader
                 if (current is not null && line.Page == current.Page && line.Top - current.Bottom < 2.5 * Math.Max(0.008, line.Bottom - line.Top) && description.Length > 0)
                 {
                     current.DescriptionLines.Add(description);
-                    current.RawLines.Add(description);
+                    current.RawLines.Add(line.Text);
                     Extend(current, line);
                 }
                 continue;
@@ -173,27 +185,35 @@ public sealed class InvoiceLayoutReader
 
     /// <summary>
     /// Each word goes to the nearest column; a numeric column keeps only the plain number nearest
-    /// to it, every other word stays with the description.
+    /// to it, and the other plain numbers under it belong to no column. Every other word stays
+    /// with the description. Also tells whether a word stands in the description column itself.
     /// </summary>
-    private static Dictionary<string, string> SplitIntoColumns(PdfTextCache.TextLine line, List<(string Role, double X)> columns)
+    private static (Dictionary<string, string> Cells, bool InDescriptionColumn) SplitIntoColumns(PdfTextCache.TextLine line, List<(string Role, double X)> columns)
     {
         static double Distance(PdfTextCache.WordToken w, double x) => x < w.Left ? w.Left - x : x > w.Right ? x - w.Right : 0;
         var claimed = new Dictionary<string, PdfTextCache.WordToken>();
+        var underNumericColumn = new HashSet<PdfTextCache.WordToken>();
+        var inDescriptionColumn = false;
         foreach (var word in line.Words)
         {
             var nearest = columns.OrderBy(c => Distance(word, c.X)).First();
-            if (nearest.Role == DescriptionRole) continue;
+            if (nearest.Role == DescriptionRole)
+            {
+                inDescriptionColumn = true;
+                continue;
+            }
             var fits = nearest.Role == OriginRole ? word.Text.Any(char.IsLetter) : PureNumberRegex.IsMatch(word.Text);
+            if (fits && nearest.Role != OriginRole) underNumericColumn.Add(word);
             if (fits && (!claimed.TryGetValue(nearest.Role, out var held) || Distance(word, nearest.X) < Distance(held, nearest.X)))
                 claimed[nearest.Role] = word;
         }
         var cells = claimed.ToDictionary(x => x.Key, x => x.Value.Text);
         if (columns.Any(c => c.Role == DescriptionRole))
         {
-            var rest = string.Join(" ", line.Words.Where(w => !claimed.ContainsValue(w)).Select(w => w.Text)).Trim();
+            var rest = string.Join(" ", line.Words.Where(w => !claimed.ContainsValue(w) && !underNumericColumn.Contains(w)).Select(w => w.Text)).Trim();
             if (rest.Length > 0) cells[DescriptionRole] = rest;
         }
-        return cells;
+        return (cells, inDescriptionColumn);
     }
 
     private static InvoiceLayoutProfile? ProfileFromHeader(PdfTextCache.TextLine line)

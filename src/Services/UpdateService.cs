@@ -11,12 +11,7 @@ namespace IntrastatInvoiceAssistant.Services;
 /// </summary>
 public sealed class UpdateService
 {
-    private readonly HttpClient _http;
-
-    public UpdateService(HttpClient? http = null)
-    {
-        _http = http ?? new HttpClient();
-    }
+    private readonly HttpClient _http = new();
 
     /// <summary>
     /// Returns the path of the verified installer. A failed, cancelled or mismatching download

@@ -1,3 +1,4 @@
+using IntrastatInvoiceAssistant.Models;
 using IntrastatInvoiceAssistant.Services;
 
 namespace IntrastatInvoiceAssistant.Tests;
@@ -50,6 +51,24 @@ public class GroceryProductInterpreterTests
         Assert.Equal("turmeric", result.Commodity);
         Assert.True(result.UsedFuzzyMatch);
         Assert.False(GroceryProductInterpreter.Interpret("CURRY PASTE", 0).ExactCommodityRecognized);
+    }
+
+    [Fact]
+    public void Powder_is_not_fresh_and_a_misspelt_commodity_is_not_demanded_of_the_cn_code()
+    {
+        var cn = new CnCatalogService(TestStorage.Create(), new AppSettings());
+        var csv = TestStorage.TempFile(".csv");
+        File.WriteAllLines(csv, ["code;description", "07032000;Garlic, fresh or chilled",
+            "07129090;Dried vegetables, whole, cut, sliced, broken or in powder: garlic", "07099990;Other vegetables, fresh or chilled: bitter gourd"]);
+        cn.ImportUserCnFile(csv);
+
+        var garlic = GroceryProductInterpreter.Interpret("GARLIC POWDER 12 X 100G", 1);
+        var gourd = GroceryProductInterpreter.Interpret("BITTER GOURD 5KG", 1);
+
+        Assert.Equal(("", "Ground/powder", false), (garlic.Condition, garlic.PhysicalForm, garlic.ConditionInferred));
+        Assert.Equal("07129090", cn.Search("GARLIC POWDER 12 X 100G", 5, garlic)[0].Code);
+        Assert.Equal((false, true), (gourd.ExactCommodityRecognized, gourd.UsedFuzzyMatch));
+        Assert.True(ProductClassificationGuard.Evaluate(gourd, "Other vegetables, fresh or chilled: bitter gourd").Allowed);
     }
 
     [Fact]

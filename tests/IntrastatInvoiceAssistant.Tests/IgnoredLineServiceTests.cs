@@ -53,7 +53,7 @@ public class IgnoredLineServiceTests
     {
         var storage = TestStorage.Create();
         var service = new IgnoredLineService(storage);
-        var session = Session("", new InvoiceItemCandidate { Description = "Total carried forward", InvoiceValue = 95 },
+        var session = Session("", new InvoiceItemCandidate { Description = "Total carried forward" },
             new InvoiceItemCandidate { Description = "--" }, new InvoiceItemCandidate { Description = "RED ONIONS 10KG", InvoiceValue = 9 });
 
         Assert.Equal(2, service.Apply(session));

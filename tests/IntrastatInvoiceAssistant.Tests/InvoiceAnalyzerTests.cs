@@ -31,7 +31,7 @@ public class InvoiceAnalyzerTests
         Assert.Equal((107.50m, 31.20m, NumberFormatModes.DotDecimal), (h.DetectedInvoiceTotal, h.GrossWeight, h.NumberFormatMode));
         Assert.Equal(["CHINA GINGER 13KG", "TURMERIC POWDER 100G"], session.Candidates.Select(x => x.Description));
         Assert.Equal([50m, 45m], session.Candidates.Select(x => x.InvoiceValue));
-        Assert.Equal((pdf, 0, false), (session.PdfPath, session.CurrentCandidateIndex, session.LayoutProfile.IsEnabled));
+        Assert.Equal((pdf, 0, false, true), (session.PdfPath, session.CurrentCandidateIndex, session.LayoutProfile.IsEnabled, session.LayoutProfile.HasDescription));
         Assert.True(InvoiceReadQuality.Score(session.Candidates, h) >= 90);
     }
 
@@ -57,9 +57,30 @@ public class InvoiceAnalyzerTests
     }
 
     [Fact]
-    public void Lines_without_a_table_header_and_a_letter_without_rows()
+    public void Lowercase_words_are_no_codes_and_weight_and_transport_totals_are_totals_only()
+    {
+        var pdf = TestPdf.Write(
+            (50, 60, "Groenten Handel BV"), (380, 60, "Factuurnummer: 2026118"),
+            (50, 200, "Omschrijving"), (300, 200, "Aantal"), (360, 200, "Prijs"), (460, 200, "Bedrag"),
+            (50, 220, "GEMBER VERS 13KG"), (305, 220, "2"), (365, 220, "50,00"), (465, 220, "100,00"),
+            (50, 240, "UIEN ROOD 10KG"), (305, 240, "4"), (365, 240, "10,25"), (465, 240, "41,00"),
+            (50, 260, "Transport"), (465, 260, "10,00"),
+            (300, 280, "Totaal netto gewicht kg"), (465, 280, "127,200"),
+            (300, 300, "Totaal excl. BTW"), (465, 300, "141,00"),
+            (300, 320, "Totaal incl. transport"), (465, 320, "151,00"),
+            (50, 360, "Wij verzoeken u dat bedrag binnen 30 dagen te voldoen."));
+
+        var h = _analyzer.Analyze(pdf, new AppSettings(), null, null).Header;
+
+        Assert.Equal(("DAP", false), (h.TermsOfDelivery, h.TermsDetectedFromInvoice));
+        Assert.Equal((151m, 10m), (h.DetectedInvoiceTotal, h.FreightOrInsurance));
+    }
+
+    [Fact]
+    public void Lines_without_a_table_header_need_quantity_and_value_and_a_letter_has_no_rows()
     {
         var loose = _analyzer.Analyze(TestPdf.Write(
+            (50, 150, "Via Roma 25"),
             (50, 200, "FRESH GARLIC 10KG"), (300, 200, "3"), (460, 200, "36.00"),
             (50, 220, "Freight"), (460, 220, "9.00"),
             (360, 260, "Total"), (460, 260, "45.00")), new AppSettings(), null, null);

@@ -38,6 +38,25 @@ public class InvoiceLayoutReaderTests
     }
 
     [Fact]
+    public void Product_named_total_vat_column_and_a_subtotal_that_ends_page_one_only()
+    {
+        (double, double, string)[] header = [(50, 100, "Description"), (300, 100, "Qty"), (340, 100, "VAT %"), (390, 100, "Price"), (470, 100, "Amount")];
+        var pdf = TestPdf.WritePages(
+            [.. header, (50, 120, "TOTAL CLEAN DETERGENT 1KG"), (305, 120, "2"), (345, 120, "0"), (395, 120, "5.00"), (475, 120, "10.00"),
+                (50, 140, "WASHING POWDER 3KG"), (305, 140, "4"), (345, 140, "0"), (395, 140, "12.50"), (475, 140, "50.00"),
+                (390, 200, "Subtotal"), (475, 200, "60.00")],
+            [(50, 60, "Spice Traders BV"), .. header, (50, 120, "RED ONIONS 10KG"), (305, 120, "3"), (345, 120, "0"), (395, 120, "9.00"), (475, 120, "27.00"),
+                (390, 200, "Total"), (475, 200, "87.00")]);
+
+        var items = _reader.Read(pdf, _reader.TryBuildProfileFromTableHeaders(pdf)!);
+
+        Assert.Equal(["TOTAL CLEAN DETERGENT 1KG", "WASHING POWDER 3KG", "RED ONIONS 10KG"], items.Select(x => x.Description));
+        Assert.Equal([10m, 50m, 27m], items.Select(x => x.InvoiceValue));
+        Assert.Equal(2, items[2].Marker!.PageNumber);
+        Assert.Equal(0, new IgnoredLineService(TestStorage.Create()).Apply(new InvoiceSession { Candidates = items }));
+    }
+
+    [Fact]
     public void Comma_decimals_and_a_missing_value_column()
     {
         var pdf = TestPdf.Write(

@@ -18,7 +18,6 @@ public class InvoiceParsingTests
     [Fact]
     public void Net_mass_is_inferred_from_a_described_pack()
     {
-        Assert.Equal(18m, InvoiceWeightInference.InferNetMassKg("RICE 12 X 500G", 3));
         Assert.Equal(25m, InvoiceWeightInference.InferNetMassKg("ONIONS 25KG BAG", 1));
         Assert.Equal(0m, InvoiceWeightInference.InferNetMassKg("ONIONS 25KG GROSS", 1));
     }

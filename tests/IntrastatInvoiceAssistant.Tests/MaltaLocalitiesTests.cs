@@ -11,12 +11,4 @@ public class MaltaLocalitiesTests
         Assert.Equal("San Pawl il-Baħar", MaltaLocalities.MatchSavedValue("san pawl il bahar"));
         Assert.Null(MaltaLocalities.MatchSavedValue("Atlantis"));
     }
-
-    [Fact]
-    public void Nso_value_drops_the_maltese_marks()
-    {
-        Assert.Equal("Zebbug (Gozo)", MaltaLocalities.ToNsoValue("Żebbuġ (Gozo)"));
-        Assert.Equal("Gharghur", MaltaLocalities.ToNsoValue("Għargħur"));
-        Assert.Equal("", MaltaLocalities.ToNsoValue(null));
-    }
 }

@@ -12,13 +12,19 @@ internal static class TestPdf
 {
     public const double PageWidth = 595, PageHeight = 842;
 
-    public static string Write(params (double X, double Y, string Text)[] texts)
+    public static string Write(params (double X, double Y, string Text)[] texts) => WritePages(texts);
+
+    /// <summary>The same, one A4 page for each list of texts.</summary>
+    public static string WritePages(params (double X, double Y, string Text)[][] pages)
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        var page = builder.AddPage(PageSize.A4);
-        foreach (var (x, y, text) in texts)
-            page.AddText(text, 9, new PdfPoint(x, PageHeight - y), font);
+        foreach (var texts in pages)
+        {
+            var page = builder.AddPage(PageSize.A4);
+            foreach (var (x, y, text) in texts)
+                page.AddText(text, 9, new PdfPoint(x, PageHeight - y), font);
+        }
         var path = TestStorage.TempFile(".pdf");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, builder.Build());
