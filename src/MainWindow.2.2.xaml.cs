@@ -267,6 +267,10 @@ public partial class MainWindow : Window
             return;
         }
 
+        // The dialog has written its edits into the header; the header boxes show them before a
+        // declined or failed re-read returns.
+        SyncHeaderBridgeControls();
+
         var requestedNumberFormatMode = detailsWindow.RequestedNumberFormatMode;
         // Only the two explicit number formats trigger a re-read, and only when they differ from
         // the format before the dialog opened.
@@ -284,7 +288,6 @@ public partial class MainWindow : Window
         // Clearing _reviewPrepared forces product review to be rebuilt, since confirmed details
         // may change values and supplier keys.
         _reviewPrepared = false;
-        SyncHeaderBridgeControls();
         RecalculateRecordedValues(rebind: true);
         UpdateWorkflowState();
 

@@ -28,6 +28,7 @@ public partial class MainWindow
             _markerSelectionDragging = true;
             _markerSelectionStart = e.GetPosition(PreviewSurface);
             _currentPdfPage = GetPageAtSurfaceY(_markerSelectionStart.Y).Page;
+            UpdatePreviewInfoText();
             _pendingMarkerSelection = null;
             _pendingMarkerSelectionText = "";
             SelectionConfirmPanel.Visibility = Visibility.Collapsed;
@@ -53,6 +54,7 @@ public partial class MainWindow
             var p = e.GetPosition(PreviewSurface);
             var (page, pageTop, pageHeight) = GetPageAtSurfaceY(p.Y);
             _currentPdfPage = page;
+            UpdatePreviewInfoText();
 
             double xRatio = Math.Clamp(p.X / PreviewSurface.ActualWidth, 0, 1);
             double yRatio = Math.Clamp((p.Y - pageTop) / Math.Max(1, pageHeight), 0, 1);
@@ -158,6 +160,7 @@ public partial class MainWindow
         }
 
         _currentPdfPage = pageInfo.Page;
+        UpdatePreviewInfoText();
         // Width and height never fall below 0.002, so a stored marker always has a nonzero area.
         _pendingMarkerSelection = new PdfMarker
         {
@@ -214,6 +217,7 @@ public partial class MainWindow
         SelectionInstructionPanel.Visibility = Visibility.Collapsed;
         SelectionConfirmPanel.Visibility = Visibility.Collapsed;
         UpdatePreviewCursor();
+        UpdateActionButtonStates();
         StatusText.Text = status;
     }
 

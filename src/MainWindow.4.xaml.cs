@@ -388,7 +388,7 @@ public partial class MainWindow
         _invoiceDetailsConfirmed = false;
         _declarationDetailsConfirmed = false;
         _reviewPrepared = false;
-        _recorded.Clear();
+        RebindRecorded();
         ClearHeader();
         ClearCurrentItem();
         PreviewInfoText.Text = "No PDF loaded";
@@ -419,7 +419,7 @@ public partial class MainWindow
         ReadyHighlightCanvas.Children.Clear();
         _pageBitmaps.Clear();
         _pageLayouts.Clear();
-        MarkerBorder.Visibility = Visibility.Collapsed;
+        ShowMarker(null, 0);
         MarkerNumberText.Text = "";
         SelectionBorder.Visibility = Visibility.Collapsed;
         SelectionInstructionPanel.Visibility = Visibility.Collapsed;

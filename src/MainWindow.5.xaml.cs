@@ -434,9 +434,12 @@ public partial class MainWindow : Window
     {
         if (WeightCalculatorPopup != null) WeightCalculatorPopup.IsOpen = false;
         if (CnSearchPopup != null) CnSearchPopup.IsOpen = false;
+        // A marker fix belongs to the row it started on, so it ends when a row is shown.
+        if (_markerFixMode) EndMarkerFix("Marker correction cancelled.");
         if (_session == null || _session.Candidates.Count == 0)
         {
             ClearCurrentItem();
+            ShowMarker(null, 0);
             return;
         }
 
@@ -446,7 +449,7 @@ public partial class MainWindow : Window
         if (_session.CurrentCandidateIndex >= _session.Candidates.Count)
         {
             ClearCurrentItem();
-            MarkerBorder.Visibility = Visibility.Collapsed;
+            ShowMarker(null, 0);
             var readyIds = _session.RecordedLines.Select(x => x.SourceCandidateId).ToHashSet();
             int remainingUnchecked = _session.Candidates.Count(x => !readyIds.Contains(x.Id));
             // Pending IDs may repeat, so they are deduplicated. IDs that are already approved are

@@ -187,6 +187,7 @@ public partial class MainWindow
                 var previousNumberFormat = _session.Header.NumberFormatMode;
                 var details = new InvoiceDetailsWindow(_session.Header, Suppliers, _session.PdfPath, requireConfirmation: true) { Owner = this };
                 if (details.ShowDialog() != true) return false;
+                SyncHeaderBridgeControls();
                 var requested = details.RequestedNumberFormatMode;
                 if (requested is NumberFormatModes.DotDecimal or NumberFormatModes.CommaDecimal &&
                     !string.Equals(requested, previousNumberFormat, StringComparison.Ordinal) &&
@@ -194,7 +195,6 @@ public partial class MainWindow
                     return false;
                 _invoiceDetailsConfirmed = true;
                 _reviewPrepared = false;
-                SyncHeaderBridgeControls();
                 RecalculateRecordedValues();
             }
 
@@ -487,11 +487,17 @@ public partial class MainWindow
                 canvas.Height = totalHeight;
             }
         }
-        var name = _session is null ? "" : string.IsNullOrWhiteSpace(_session.OriginalPdfName) ? System.IO.Path.GetFileName(_session.PdfPath) : _session.OriginalPdfName;
-        PreviewInfoText.Text = _pageLayouts.Count == 0 ? "No PDF loaded" : $"{name} • {_pageLayouts.Count} page(s) • page {_currentPdfPage}";
+        UpdatePreviewInfoText();
         ZoomTextButton.Content = _previewZoom <= 1.001 ? "Fit" : $"{_previewZoom * 100:0}%";
         RenderReadyHighlights();
         PlaceMarker();
+    }
+
+    /// <summary>The file name, the page count and the page in view.</summary>
+    private void UpdatePreviewInfoText()
+    {
+        var name = _session is null ? "" : string.IsNullOrWhiteSpace(_session.OriginalPdfName) ? System.IO.Path.GetFileName(_session.PdfPath) : _session.OriginalPdfName;
+        PreviewInfoText.Text = _pageLayouts.Count == 0 ? "No PDF loaded" : $"{name} • {_pageLayouts.Count} page(s) • page {_currentPdfPage}";
     }
 
     private PreviewPageLayout GetPageAtSurfaceY(double surfaceY)
@@ -517,6 +523,9 @@ public partial class MainWindow
         _shownMarkerOrder = sourceOrder;
         if (!PlaceMarker()) return;
         _currentPdfPage = marker!.PageNumber;
+        UpdatePreviewInfoText();
+        // The scroll extent must include pages laid out just before, as on the first load.
+        PreviewScrollViewer.UpdateLayout();
         var top = Canvas.GetTop(MarkerBorder);
         if (top < PreviewScrollViewer.VerticalOffset || top + MarkerBorder.Height > PreviewScrollViewer.VerticalOffset + PreviewScrollViewer.ViewportHeight)
             SetPreviewPan(PreviewScrollViewer.HorizontalOffset, top - PreviewScrollViewer.ViewportHeight / 3);

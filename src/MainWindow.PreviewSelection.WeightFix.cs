@@ -48,6 +48,7 @@ public partial class MainWindow
         SelectionInstructionPanel.Visibility = Visibility.Visible;
         SelectionInstructionText.Text = "Drag an orange box around the correct PRODUCT NAME. You will see the exact PDF text before anything changes.";
         PreviewSurface.Cursor = Cursors.Arrow;
+        UpdateActionButtonStates();
         StatusText.Text = "Fix Marker: drag around the real product name on the PDF. Nothing is changed until you press Use this selection.";
     }
 

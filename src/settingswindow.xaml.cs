@@ -254,6 +254,13 @@ public partial class SettingsWindow : Window
         _settings.DefaultCurrency = CurrencyText.Text.Trim().ToUpperInvariant();
         _settings.DefaultTermsOfDelivery = TermsText.Text.Trim().ToUpperInvariant();
         _settings.DefaultCountryOfConsignment = ConsignmentText.Text.Trim().ToUpperInvariant();
+        // A four-digit year replaces the CN year; anything else keeps the year it had. A changed
+        // year reloads the catalogue, as an import does.
+        if (CnYearText.Text.Trim() is { Length: 4 } yearText && int.TryParse(yearText, NumberStyles.None, CultureInfo.InvariantCulture, out var cnYear) && cnYear != _settings.CnYear)
+        {
+            _settings.CnYear = cnYear;
+            CnCatalogChanged = true;
+        }
         // If nothing is selected, retention falls back to 90 days.
         _settings.CnMappingRetentionDays =
             (MappingRetentionCombo.SelectedItem as MappingRetentionOption)?.Days
