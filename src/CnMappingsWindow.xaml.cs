@@ -35,7 +35,14 @@ public partial class CnMappingsWindow : Window
         // avoid duplicate reloads.
         if (_loaded) return;
         _loaded = true;
-        await ReloadAsync("Loading saved CN mappings…");
+        try
+        {
+            await ReloadAsync("Loading saved CN mappings…");
+        }
+        catch (Exception ex)
+        {
+            ModernDialog.Show(this, ex.Message, "CN mappings", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void ShowBusy(string status)
@@ -280,14 +287,16 @@ public partial class CnMappingsWindow : Window
             return;
         }
 
-        // Unlike the other actions, delete has no catch, so a failure propagates out of this async
-        // void handler.
         try
         {
             ShowBusy("Removing the selected saved mapping…");
             await Dispatcher.Yield(DispatcherPriority.Background);
             await Task.Run(() => _cn.DeleteMapping(mapping));
             await ReloadAsync("Refreshing saved CN mappings…");
+        }
+        catch (Exception ex)
+        {
+            ModernDialog.Show(this, ex.Message, "Delete mapping", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {

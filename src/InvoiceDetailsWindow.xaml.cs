@@ -124,7 +124,7 @@ public partial class InvoiceDetailsWindow : Window
         FreightDetectionInfoText.Text = string.IsNullOrWhiteSpace(_header.FreightDetectionText)
             ? "No automatic transport details available."
             : _header.FreightDetectionText;
-        GrossWeightText.Text = _header.GrossWeight.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        GrossWeightText.Text = _header.GrossWeight.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
         // A profile matches on VAT number or on name, ignoring case. A blank header value never
         // takes part in the match, so an empty field cannot pick a profile with an empty field.
         var existing = _suppliers.GetAll().FirstOrDefault(x =>

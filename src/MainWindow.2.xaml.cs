@@ -248,6 +248,14 @@ public partial class MainWindow : Window
             return;
         }
 
+        var proposedTotal = _session.RecordedLines.Sum(x => x.StatisticalValue) - line.StatisticalValue + proposedValue;
+        if (proposedTotal - GetApprovedStatisticalTarget() > Math.Max(0m, _settings.MaxStatisticalRoundingDifference))
+        {
+            ModernDialog.Show(this, "This would exceed your allowed final rounding difference. Choose a lower whole value.",
+                "Statistical value", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         line.StatisticalValue = proposedValue;
         line.StatisticalValueManuallyAdjusted = true;
         RefreshTotals();

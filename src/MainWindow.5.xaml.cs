@@ -179,7 +179,6 @@ public partial class MainWindow : Window
                     }
                     else
                     {
-                        usedRememberedLayout = true;
                         UpdateBusy("Supplier pattern recognized", $"Supplier identified from saved layout • keeping the stronger automatic {automaticReadQuality:0}% product read.");
                     }
 
@@ -198,10 +197,10 @@ public partial class MainWindow : Window
 
                 Suppliers.Apply(matchedSupplier, session.Header);
 
-                // This runs only when no remembered layout has been used yet and the automatic
+                // This runs only when no learned pattern has been weighed yet and the automatic
                 // read is not protected. A strong automatic read is never overwritten by a saved
                 // supplier pattern.
-                if (!usedRememberedLayout && !protectAutomaticRead)
+                if (reusedPattern == null && !protectAutomaticRead)
                 {
                     UpdateBusy("Checking saved invoice layout…", "Looking for column positions you previously approved for this supplier.");
                     await Dispatcher.Yield(DispatcherPriority.Render);

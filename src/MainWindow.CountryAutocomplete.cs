@@ -84,6 +84,11 @@ public partial class MainWindow
                     SuggestionSourceText.Text = "No exact user-approved name • manual approval required";
                     SuggestionSourceText.Foreground = new SolidColorBrush(Color.FromRgb(100, 116, 139));
                     SuggestionDescriptionText.Text = "Search for the correct CN";
+                    // An unchanged earlier suggestion does not belong to the new description.
+                    if (SelectedCnText.Text == oldAutomaticCode)
+                    {
+                        SelectedCnText.Text = "";
+                    }
                 }
             }
             else if (sender == QuantityText)

@@ -71,8 +71,7 @@ namespace IntrastatInvoiceAssistant
             }
 
             // Past this point the item's values are overwritten even if a later dialog cancels,
-            // though the recorded row is not.
-            _session.PendingCandidateIds.RemoveAll(x => x == item.Id);
+            // though the recorded row and the pending list are not.
             item.Description = DescriptionText.Text;
             item.Quantity = Math.Max(0m, ParseDecimal(QuantityText.Text));
             item.CountryOfOrigin = origin;
@@ -143,6 +142,7 @@ namespace IntrastatInvoiceAssistant
                 }
             }
 
+            _session.PendingCandidateIds.RemoveAll(x => x == item.Id);
             // The total includes the current item, because freight is allocated over all goods
             // including this one.
             decimal totalGoodsValueIncludingCurrent = GetTotalGoodsValueIncludingCurrent();

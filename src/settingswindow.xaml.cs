@@ -190,10 +190,6 @@ public partial class SettingsWindow : Window
         }
     }
 
-    /// <summary>
-    /// Unlike import, this has no catch block, so an exception from RemoveUserCnCatalog propagates
-    /// out of the async void handler after the overlay is hidden.
-    /// </summary>
     private async void RemoveCnCatalog_Click(object sender, RoutedEventArgs e)
     {
         var active = string.Equals(_storage.GetMeta("user_cn_catalog_active"), "1", StringComparison.Ordinal);
@@ -220,6 +216,10 @@ public partial class SettingsWindow : Window
             });
             CnCatalogChanged = true;
             LoadCnCatalogStatus();
+        }
+        catch (Exception ex)
+        {
+            ModernDialog.Show(this, ex.Message, "CN catalogue", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
@@ -279,13 +279,17 @@ public partial class SettingsWindow : Window
             await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
             BusyStatusText.Text = "Saving Intrastat defaults…";
 
-            // DialogResult is set only after SaveSettings returns. A save failure leaves the
-            // window open, with _settings already changed in memory.
+            // DialogResult is set only after SaveSettings returns. A save failure is shown and
+            // leaves the window open, with _settings already changed in memory.
             await Task.Run(() => _storage.SaveSettings(_settings));
 
             BusyStatusText.Text = "Settings saved";
             await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
             DialogResult = true;
+        }
+        catch (Exception ex)
+        {
+            ModernDialog.Show(this, ex.Message, "Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
