@@ -57,9 +57,10 @@ public static class InvoiceNumberParser {
         // With both separators present, the later one is the decimal. Money role keeps at most two
         // decimals.
         if(c.Contains(',')&&c.Contains('.')) return ParseField(c,c.LastIndexOf(',')>c.LastIndexOf('.')?NumberFormatModes.CommaDecimal:NumberFormatModes.DotDecimal,"Money");
-        // One comma with 1 to 3 trailing digits is a decimal in the editor, so "1,250" gives 1.25.
-        if(c.Contains(',')) { int d=c.Length-c.LastIndexOf(',')-1; return ParseField(c,d>=1&&d<=3?NumberFormatModes.CommaDecimal:NumberFormatModes.DotDecimal,"General"); }
-        return ParseField(c,NumberFormatModes.DotDecimal,"General");
+        // One comma or dot with 1 to 3 trailing digits is a decimal in the editor, so "1,250" gives
+        // 1.25 and "1.125" gives 1.125.
+        if(c.Contains(',')) { int d=c.Length-c.LastIndexOf(',')-1; return ParseField(c,d>=1&&d<=3?NumberFormatModes.CommaDecimal:NumberFormatModes.DotDecimal,"Weight"); }
+        return ParseField(c,NumberFormatModes.DotDecimal,"Weight");
     }
     private static string Normalize(string raw,char decimalSeparator,char groupingSeparator,string role) {
         string sign=raw.StartsWith('-')?"-":""; string unsigned=raw.TrimStart('+','-');

@@ -66,13 +66,14 @@ public static class ProductClassificationGuard
         var cut = form.Equals("Cut pieces", StringComparison.OrdinalIgnoreCase);
 
         // All conflict checks run before any scoring, and the first one that matches returns, so a
-        // rejected candidate never accumulates bonus.
-        if (fresh && candidate.Frozen) return Reject("Product is fresh/chilled but this CN branch is frozen");
-        if (fresh && candidate.Dried) return Reject("Product is fresh/chilled but this CN branch is dried/dehydrated");
-        if (fresh && candidate.Preserved) return Reject("Product is fresh/chilled but this CN branch is preserved/canned/pickled");
-        if (frozen && (candidate.Fresh || candidate.Dried || candidate.Preserved)) return Reject("Frozen product conflicts with the CN branch condition");
-        if (dried && (candidate.Fresh || candidate.Frozen || candidate.Preserved)) return Reject("Dried product conflicts with the CN branch condition");
-        if (preserved && (candidate.Fresh || candidate.Frozen || candidate.Dried)) return Reject("Preserved product conflicts with the CN branch condition");
+        // rejected candidate never accumulates bonus. A branch that also names the product's own
+        // condition, e.g. "fresh or dried", is no conflict.
+        if (fresh && !candidate.Fresh && candidate.Frozen) return Reject("Product is fresh/chilled but this CN branch is frozen");
+        if (fresh && !candidate.Fresh && candidate.Dried) return Reject("Product is fresh/chilled but this CN branch is dried/dehydrated");
+        if (fresh && !candidate.Fresh && candidate.Preserved) return Reject("Product is fresh/chilled but this CN branch is preserved/canned/pickled");
+        if (frozen && !candidate.Frozen && (candidate.Fresh || candidate.Dried || candidate.Preserved)) return Reject("Frozen product conflicts with the CN branch condition");
+        if (dried && !candidate.Dried && (candidate.Fresh || candidate.Frozen || candidate.Preserved)) return Reject("Dried product conflicts with the CN branch condition");
+        if (preserved && !candidate.Preserved && (candidate.Fresh || candidate.Frozen || candidate.Dried)) return Reject("Preserved product conflicts with the CN branch condition");
 
         // A fresh product whose condition was inferred and whose form is unknown
         // must not be moved into an explicitly processed CN branch.
@@ -138,12 +139,12 @@ public static class ProductClassificationGuard
     }
 
     /// <summary>
-    /// Works on the same normalisation as Evaluate so phrase lookups see single-spaced uppercase
-    /// words.
+    /// Works on the same normalisation as Evaluate, keeping É for PURÉE, so phrase lookups see
+    /// single-spaced uppercase words.
     /// </summary>
     private static CandidateFacts DetectCandidate(string description)
     {
-        var upper = " " + Regex.Replace(description.ToUpperInvariant(), "[^A-Z0-9]+", " ").Trim() + " ";
+        var upper = " " + Regex.Replace(description.ToUpperInvariant(), "[^A-Z0-9É]+", " ").Trim() + " ";
         // ContainsAny matches only whole space-delimited tokens or phrases, so "OIL" does not hit
         // "BOILED"; ContainsAnyLoose is a plain substring test used for multi-word phrases.
         bool ContainsAny(params string[] phrases) => phrases.Any(p => upper.Contains(" " + p.ToUpperInvariant() + " ", StringComparison.Ordinal));

@@ -413,7 +413,7 @@ public sealed class SupplierProfileService
     private static IEnumerable<string> ExtractStableTerms(string text)
     {
         foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, @"[A-Z0-9._%+-]+@([A-Z0-9.-]+\.[A-Z]{2,})", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) yield return m.Groups[1].Value;
-        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, @"(?:WWW\.)?([A-Z0-9-]+(?:\.[A-Z0-9-]+)+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) yield return m.Groups[1].Value;
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, @"(?:WWW\.)?([A-Z0-9-]+(?:\.[A-Z0-9-]+)*\.[A-Z]{2,})\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) yield return m.Groups[1].Value;
     }
 
     private static string ReadPdfText(string pdfPath)

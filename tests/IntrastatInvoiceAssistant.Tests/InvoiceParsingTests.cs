@@ -13,6 +13,8 @@ public class InvoiceParsingTests
         Assert.Equal(1234.5m, InvoiceNumberParser.ParseField("1,234.50", NumberFormatModes.DotDecimal, "Money"));
         Assert.Equal(1.25m, InvoiceNumberParser.ParseField("1,250", NumberFormatModes.CommaDecimal, "Weight"));
         Assert.Equal(1250m, InvoiceNumberParser.ParseField("1,250", NumberFormatModes.CommaDecimal, "Money"));
+        Assert.Equal(1.25m, InvoiceNumberParser.ParseUserEntry("1,250"));
+        Assert.Equal(1.125m, InvoiceNumberParser.ParseUserEntry("1.125"));
     }
 
     [Fact]

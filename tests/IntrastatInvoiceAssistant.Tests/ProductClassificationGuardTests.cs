@@ -11,6 +11,8 @@ public class ProductClassificationGuardTests
 
         Assert.False(ProductClassificationGuard.Evaluate(onion, "Onions, frozen").Allowed);
         Assert.True(ProductClassificationGuard.Evaluate(onion, "Onions and shallots, fresh or chilled").Allowed);
+        Assert.True(ProductClassificationGuard.Evaluate(onion, "Onions, fresh or dried").Allowed);
+        Assert.True(ProductClassificationGuard.Evaluate(new GroceryProductInterpretation { Condition = "Dried" }, "Onions, fresh or dried").Allowed);
     }
 
     [Fact]

@@ -30,6 +30,16 @@ public class SupplierProfileServiceTests
     }
 
     [Fact]
+    public void Web_address_identifies_the_supplier_but_dates_and_amounts_do_not()
+    {
+        var suppliers = new SupplierProfileService(TestStorage.Create());
+        suppliers.SaveOrUpdate(Header(), TestPdf.Write((50, 60, "www.spicetraders.nl"), (380, 60, "Date 12.03.2026"), (465, 320, "1.250,00")));
+
+        Assert.NotNull(suppliers.FindBestMatch(TestPdf.Write((50, 60, "www.spicetraders.nl")), new InvoiceHeader()));
+        Assert.Null(suppliers.FindBestMatch(TestPdf.Write((50, 60, "Other Foods Ltd"), (380, 60, "Date 12.03.2026"), (465, 320, "1.250,00")), new InvoiceHeader()));
+    }
+
+    [Fact]
     public void Invoice_number_learned_on_one_invoice_is_read_on_another()
     {
         var suppliers = new SupplierProfileService(TestStorage.Create());
