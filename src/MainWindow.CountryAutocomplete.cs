@@ -383,27 +383,27 @@ public partial class MainWindow
         var totalGoods = GetTotalGoodsValueIncludingCurrent();
         var itemValues = _session.RecordedLines.Select(x => x.InvoiceValue).ToList();
         var netMasses = _session.RecordedLines.Select(x => x.NetMass).ToList();
-        var testedBreakdown = IntrastatInvoiceAssistant.Services.StatisticalValueService.CalculateBalancedBatch(_session.Header, _settings, itemValues, netMasses, totalGoods);
+        var breakdowns = IntrastatInvoiceAssistant.Services.StatisticalValueService.CalculateBalancedBatch(_session.Header, _settings, itemValues, netMasses, totalGoods);
         // Bounded by both counts, so lines beyond the batch result keep their previous values.
-        for (var i = 0; i < _session.RecordedLines.Count && i < testedBreakdown.Count; i++)
+        for (var i = 0; i < _session.RecordedLines.Count && i < breakdowns.Count; i++)
         {
-            _session.RecordedLines[i].AllocatedFreight = testedBreakdown[i].AllocatedFreight;
+            _session.RecordedLines[i].AllocatedFreight = breakdowns[i].AllocatedFreight;
             // Net mass is rounded in place on every recalculation, so the stored value is always
             // the rounded one.
             _session.RecordedLines[i].NetMass = IntrastatInvoiceAssistant.Services.StatisticalValueService.RoundNetMassForNso(_session.RecordedLines[i].NetMass);
             // The automatic value is always refreshed, even for manually adjusted lines, so it
             // stays available to compare with the override.
-            _session.RecordedLines[i].AutomaticStatisticalValue = testedBreakdown[i].StatisticalValue;
+            _session.RecordedLines[i].AutomaticStatisticalValue = breakdowns[i].StatisticalValue;
             if (!_session.RecordedLines[i].StatisticalValueManuallyAdjusted)
             {
-                _session.RecordedLines[i].StatisticalValue = testedBreakdown[i].StatisticalValue;
+                _session.RecordedLines[i].StatisticalValue = breakdowns[i].StatisticalValue;
             }
         }
 
         // Ceiling of the summed goods plus freight, plus the allowed rounding margin (negative
         // settings count as 0). Example: 100.40+5.10 and 50.20+2.30 sum to 158.00, so with a
         // margin of 1 the basis is 159.
-        var invoiceLevelBasis = Math.Ceiling(testedBreakdown.Sum(x => x.InvoiceValue + x.AllocatedFreight))
+        var invoiceLevelBasis = Math.Ceiling(breakdowns.Sum(x => x.InvoiceValue + x.AllocatedFreight))
             + Math.Max(0, _settings.MaxStatisticalRoundingDifference);
         // Only an excess is corrected. When the stat values sum below the basis, nothing changes.
         var difference = _session.RecordedLines.Sum(x => x.StatisticalValue) - invoiceLevelBasis;

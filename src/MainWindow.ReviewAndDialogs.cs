@@ -189,23 +189,23 @@ public partial class MainWindow : Window
             var breakdown = StatisticalValueService.CalculateBreakdown(_session.Header, _settings, item.InvoiceValue, totalForFreightAllocation);
             // A zero-value line is recorded with zero value, zero freight and zero statistical
             // value, even if the breakdown assigned it freight.
-            var zeroWhole = item.InvoiceValue == 0m;
+            var zeroValue = item.InvoiceValue == 0m;
             // Net mass is rounded before the statistical value, because the statistical value
             // rounding takes the rounded mass as an input.
-            var rawNetMass = StatisticalValueService.RoundNetMassForNso(item.NetMass);
-            var rawStatisticalValue = zeroWhole
+            var roundedNetMass = StatisticalValueService.RoundNetMassForNso(item.NetMass);
+            var roundedStatisticalValue = zeroValue
                 ? 0m
-                : StatisticalValueService.RoundStatisticalValueForNso(breakdown.StatisticalValue, rawNetMass);
+                : StatisticalValueService.RoundStatisticalValueForNso(breakdown.StatisticalValue, roundedNetMass);
             _session.RecordedLines.Add(new IntrastatLine
             {
                 SourceCandidateId = item.Id,
                 Description = item.Description,
                 CnCode = approved.Code,
                 CountryOfOrigin = item.CountryOfOrigin,
-                InvoiceValue = zeroWhole ? 0m : item.InvoiceValue,
-                AllocatedFreight = zeroWhole ? 0m : breakdown.AllocatedFreight,
-                StatisticalValue = rawStatisticalValue,
-                NetMass = rawNetMass,
+                InvoiceValue = zeroValue ? 0m : item.InvoiceValue,
+                AllocatedFreight = zeroValue ? 0m : breakdown.AllocatedFreight,
+                StatisticalValue = roundedStatisticalValue,
+                NetMass = roundedNetMass,
                 Quantity = item.Quantity > 0 ? item.Quantity : null
             });
             accepted++;
@@ -469,8 +469,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            var windowOpened = new IgnoreRulesWindow(_storage) { Owner = this };
-            windowOpened.ShowDialog();
+            var window = new IgnoreRulesWindow(_storage) { Owner = this };
+            window.ShowDialog();
             // Reloading here only affects later reads; rows already extracted from this invoice
             // are not changed.
             IgnoredLines.Reload();
@@ -488,11 +488,11 @@ public partial class MainWindow : Window
         await ShowBusyAndRenderAsync("Opening saved CN mappings…", "Freeing the CN and learned-code workbook services before they are shown.");
         try
         {
-            var windowOpened = new CnMappingsWindow(Cn) { Owner = this };
+            var window = new CnMappingsWindow(Cn) { Owner = this };
             // The busy overlay is hidden before the modal dialog opens so it does not cover the
             // dialog.
             HideBusy();
-            windowOpened.ShowDialog();
+            window.ShowDialog();
 
             await ShowBusyAndRenderAsync("Applying CN mapping changes…", "Rebuilding weighted CN candidates with the updated learned-code list.");
             UpdateCnSourceStatus();

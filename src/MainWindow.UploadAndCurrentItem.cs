@@ -279,7 +279,7 @@ public partial class MainWindow : Window
             StatusText.Text = _session.Candidates.Count == 0
                 ? "Invoice loaded, but no product rows were confidently detected."
                 : $"Read {_session.Candidates.Count} products" +
-                  (_session.Candidates.Count(x => x.DetectionConfidence > 0 && x.DetectionConfidence < 80) is var y && y > 0 ? $" • {y} need reading check" : "") +
+                  (_session.Candidates.Count(x => x.DetectionConfidence > 0 && x.DetectionConfidence < 80) is var needCheck && needCheck > 0 ? $" • {needCheck} need reading check" : "") +
                   $" • {autoApproved} previously approved automatically" +
                   (matchedSupplier != null
                     ? " • supplier: " + matchedSupplier.Name

@@ -112,17 +112,17 @@ public static class PdfTextCache
                 {
                     // PDF y runs upward from the bottom, so it is flipped and divided by page
                     // height: 0 is the top edge and 1 the bottom, making Top smaller than Bottom.
-                    var topE = (page.Height - w.BoundingBox.Top) / page.Height;
-                    var botE = (page.Height - w.BoundingBox.Bottom) / page.Height;
+                    var top = (page.Height - w.BoundingBox.Top) / page.Height;
+                    var bottom = (page.Height - w.BoundingBox.Bottom) / page.Height;
                     return new WordToken(
                         Page: page.Number,
                         Text: w.Text.Trim(),
                         Left: w.BoundingBox.Left / page.Width,
                         Right: w.BoundingBox.Right / page.Width,
-                        Top: topE,
-                        Bottom: botE,
+                        Top: top,
+                        Bottom: bottom,
                         CenterX: (w.BoundingBox.Left + w.BoundingBox.Right) / 2.0 / page.Width,
-                        CenterY: (topE + botE) / 2.0,
+                        CenterY: (top + bottom) / 2.0,
                         PageWidth: page.Width,
                         PageHeight: page.Height);
                 })
