@@ -619,7 +619,7 @@ public partial class MainWindow
         if (msg != WmGesture) return IntPtr.Zero;
         var info = new GestureInfo { cbSize = (uint)Marshal.SizeOf<GestureInfo>() };
         if (!GetGestureInfo(lParam, ref info) || info.dwID != GestureZoom) return IntPtr.Zero;
-        var distance = (double)(info.ullArguments & 0xFFFFFFFF);
+        double distance = info.ullArguments & 0xFFFFFFFF;
         if ((info.dwFlags & GestureFlagBegin) != 0)
         {
             _gestureStartDistance = distance;

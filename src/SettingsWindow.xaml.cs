@@ -264,7 +264,7 @@ public partial class SettingsWindow : Window
         // If nothing is selected, retention falls back to 90 days.
         _settings.CnMappingRetentionDays =
             (MappingRetentionCombo.SelectedItem as MappingRetentionOption)?.Days
-            ?? 90;
+            ?? CnMappingRetentionOptions.DefaultDays;
         _settings.StatisticalValueMethod = StatisticalMethodCombo.SelectedItem?.ToString()
             ?? "NSO guided border value (recommended)";
         // Entries that are negative or unparsable-as-lower are clamped to 0 through

@@ -274,7 +274,7 @@ public sealed class CnCatalogService
         // row only when it scores strictly higher, so ties keep the saved mapping.
         AddSavedMappingMatches(query, semanticSearch, compactCode, byCode, preparedQuery, scored);
 
-        var candidates = _preparedCatalog as IEnumerable<PreparedCatalogEntry>;
+        IEnumerable<PreparedCatalogEntry> candidates = _preparedCatalog;
         if (!byCode && preparedQuery is not null)
             candidates = GetCatalogCandidates(preparedQuery, cancellationToken);
 
