@@ -448,7 +448,7 @@ public partial class MainWindow
     // ---- PDF preview ----
 
     /// <summary>Renders every page of the open PDF and lays them out at the current zoom.</summary>
-    private void RenderCurrentPage()
+    private void RenderAllPages()
     {
         _pageBitmaps.Clear();
         if (_preview.IsOpen)

@@ -337,7 +337,7 @@ public partial class MainWindow : Window
             _preview.Open(_session.PdfPath);
             _currentPdfPage = 1;
             _previewZoom = 1;
-            RenderCurrentPage();
+            RenderAllPages();
             ShowCurrentCandidate();
             UpdateFreightModeState();
             RefreshTotals();

@@ -420,7 +420,7 @@ public sealed class SupplierProfileService
     {
         // Only the first two pages are read for matching text. A read failure yields empty text,
         // so no profile matches.
-        try { return IntrastatInvoiceAssistant.Services.PdfTextCache.Get(pdfPath).GetPlainText(2); }
+        try { return PdfTextCache.Get(pdfPath).GetPlainText(2); }
         catch { return ""; }
     }
     private static string Normalize(string? value) => string.IsNullOrWhiteSpace(value) ? "" : System.Text.RegularExpressions.Regex.Replace(value.ToUpperInvariant(), "[^A-Z0-9]", "");
